@@ -1,0 +1,14 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+
+namespace ObriZa.Entities;
+
+public class PictogramFolder : DBObject
+{
+    /// <summary>
+    /// Null marks a top-level folder; LoadFolder(null) lists these.
+    /// </summary>
+    public string? ParentFolderId { get; set; }
+    public string Name { get; set; }
+
+}
