@@ -1,0 +1,59 @@
+// Stand-in for the SkiaSharp.Views.WPF package, which the registry does not serve.
+// SKElement paints through SkiaSharp into a WriteableBitmap and shows it; ToSKBitmap copies WPF pixels into an SKBitmap.
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using SkiaSharp.Views.Desktop;
+
+namespace SkiaSharp.Views.Desktop
+{
+    public class SKPaintSurfaceEventArgs : EventArgs
+    {
+        public SKPaintSurfaceEventArgs(SKSurface surface, SKImageInfo info)
+        {
+            Surface = surface;
+            Info = info;
+        }
+
+        public SKSurface Surface { get; }
+        public SKImageInfo Info { get; }
+    }
+}
+
+namespace SkiaSharp.Views.WPF
+{
+    public class SKElement : FrameworkElement
+    {
+        private WriteableBitmap? bitmap;
+
+        public event EventHandler<SKPaintSurfaceEventArgs>? PaintSurface;
+
+        protected override void OnRender(DrawingContext drawingContext)
+        {
+            int width = (int)ActualWidth, height = (int)ActualHeight;
+            if (width <= 0 || height <= 0)
+                return;
+            if (bitmap == null || bitmap.PixelWidth != width || bitmap.PixelHeight != height)
+                bitmap = new WriteableBitmap(width, height, 96, 96, PixelFormats.Pbgra32, null);
+
+            var info = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul);
+            bitmap.Lock();
+            using (SKSurface surface = SKSurface.Create(info, bitmap.BackBuffer, bitmap.BackBufferStride))
+                PaintSurface?.Invoke(this, new SKPaintSurfaceEventArgs(surface, info));
+            bitmap.AddDirtyRect(new Int32Rect(0, 0, width, height));
+            bitmap.Unlock();
+            drawingContext.DrawImage(bitmap, new Rect(0, 0, ActualWidth, ActualHeight));
+        }
+    }
+
+    public static class WPFExtensions
+    {
+        public static SKBitmap ToSKBitmap(this BitmapSource bitmapSource)
+        {
+            var source = new FormatConvertedBitmap(bitmapSource, PixelFormats.Pbgra32, null, 0);
+            var bitmap = new SKBitmap(new SKImageInfo(source.PixelWidth, source.PixelHeight, SKColorType.Bgra8888, SKAlphaType.Premul));
+            source.CopyPixels(new Int32Rect(0, 0, source.PixelWidth, source.PixelHeight), bitmap.GetPixels(), bitmap.ByteCount, bitmap.RowBytes);
+            return bitmap;
+        }
+    }
+}
