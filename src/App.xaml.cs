@@ -11,9 +11,9 @@ using ObriZa.Interface;
 using ObriZa.LocalStorage;
 using Serilog;
 using Serilog.Events;
-using static Global;
+using static ObriZa.Global;
 using Application = System.Windows.Application;
-using Config = Global.Config;
+
 using MessageBox = System.Windows.MessageBox;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using KeyEventHandler = System.Windows.Input.KeyEventHandler;
@@ -107,7 +107,7 @@ public partial class App : Application
             await Global.Startup();
         }
 
-        Log.Information("App version: " + Config.AppVersionString);
+        Log.Information("App version: " + Global.Config.AppVersionString);
 
         //close splash screen
         splashScreen.Close(new TimeSpan(0, 0, 1));
@@ -131,15 +131,15 @@ public partial class App : Application
                 var username = settingUserName.Value;
                 var storedHash = Encryption.Decrypt(settingPassword.Value);
                 Log.Information("Auto-login attempt for user: {Username}", username);
-
+                AuthErrorCode localStatus;
                 // Tier 1 — instant local.
                 using (PerfMetrics.Measure("app.autologin.local"))
                 {
-                    var (token, user, localStatus) = UserService.Login(username, storedHash);
+                    (var token, var user, localStatus) = UserService.Login(username, storedHash);
                     if (localStatus == AuthErrorCode.NoError && !string.IsNullOrEmpty(token))
                     {
-                        Config.CurrentUser = user;
-                        Config.BearerToken = token;
+                        Global.Config.CurrentUser = user;
+                        Global.Config.BearerToken = token;
                         retVal = "loggedin";
                         ObriZa.Api.TokenRefresher.RememberSessionCredentials(username, storedHash);
                         Log.Information("Auto-login fast path (cached session) for user: {Username}", username);

@@ -10,11 +10,11 @@ using Newtonsoft.Json.Linq;
 using SkiaSharp.Views.Desktop;
 using PdfSharp.Pdf.IO;
 using PdfSharp.Drawing;
-using BIMGeo;
+
 
 namespace ObriZa
 {
-    public class DotObject : Primitive
+    public class DotObject : Primitive, IPrimitive
     {
         public float size = 15;		// World size of dot
         public SKColor color = GlobalStyle.blackColor;
@@ -123,7 +123,7 @@ namespace ObriZa
         }
 
 
-        public void SetOption(string _option, string _innerTextOverride, string _floor)
+        public void SetOption(string _option, string _innerTextOverride = null, string _floor = "")
         {
             option = _option;
 

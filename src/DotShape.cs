@@ -14,7 +14,8 @@ public enum PolygonType
     none = 0,
     house = 1,
     houseExtension = 2,
-    road = 3
+    road = 3,
+    DWA = 4
 }
 
 public enum MapVecType

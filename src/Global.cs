@@ -70,6 +70,22 @@ namespace ObriZa
             }
         }
 
+        /// <summary>
+        /// The map services keep their public addresses unless appsettings names others.
+        /// </summary>
+        public static void SetMapServiceUrls(AppConfig config)
+        {
+            if (config.WmtsUrl != null) WMTSService.baseURL = config.WmtsUrl;
+            if (config.GeolocationUrl != null) WMTSService.geoLocationBaseURL = config.GeolocationUrl;
+            if (config.GeolocationV2Url != null) WMTSService.geoLocationBaseURLV2 = config.GeolocationV2Url;
+            if (config.ParcelUrl != null) WMTSService.perceelBaseURL = config.ParcelUrl;
+            if (config.WfsUrl != null)
+            {
+                WFSService.featureBaseURL = config.WfsUrl + WFSService.featureBaseURL.Substring(WFSService.baseURL.Length);
+                WFSService.baseURL = config.WfsUrl;
+            }
+        }
+
         public static async Task Startup()
         {
             using (PerfMetrics.Measure("startup.global.total"))
@@ -83,6 +99,7 @@ namespace ObriZa
                         throw new Exception("Could not load configs");
                     
                     config.AppVersionString = "1.0.59";
+                    SetMapServiceUrls(config);
                     Config = config;
                 }
                 PerfMetrics.EnsureStarted();

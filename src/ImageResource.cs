@@ -1,3 +1,4 @@
+using ObriZa.Entities;
 using System;
 using System.Collections.Concurrent;
 using System.Drawing;

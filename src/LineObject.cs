@@ -359,7 +359,7 @@ namespace ObriZa
 
 
 
-        public void SetAsArrow(string _option, string _innerTextOverride)
+        public void SetAsArrow(string _option, string _innerTextOverride = null)
         {
             lineType = LineType.line;
 

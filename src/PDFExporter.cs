@@ -201,6 +201,12 @@ public class PDFExporter
                     continue;
                 }
 
+                // Line and dot thickness follow the zoom as in AfdrukObject.DrawPlanInTemplatePDF.
+                float n = Math.Clamp((1.0f / printPlan.scale - 0.2f) / (1.0f - 0.2f), 0f, 1f);
+                float otScale = layer.titel == PlanView.ontworpenToestandStr ? customOTScale : 1.0f;
+                float pdfLineWidth = 20f * (0.19f + (1.0f - 0.19f) * (float)Math.Pow(n, 1.6f)) * otScale;
+                float pdfDotWidth = 17f * (0.18f + (1.0f - 0.18f) * (float)Math.Pow(n, 1.6f)) * otScale;
+
                 // Object kinds are drawn in this fixed order, so text, drawn last, appears on top
                 // of shapes in the same layer.
                 foreach (PolygonObject obj in layer.items.polygonobjs)
@@ -213,21 +219,21 @@ public class PDFExporter
                 foreach (LineObject obj in layer.items.lineobjs)
                 {
                     sb.BeginElement(PdfSharp.UniversalAccessibility.PdfGroupingElementTag.Article);
-                    obj.DrawPDF(gfx, printPlan.scale);
+                    obj.DrawPDF(gfx, printPlan.scale, pdfLineWidth, true);
                     sb.End();
                 }
 
                 foreach (DotObject obj in layer.items.dotobjs)
                 {
                     sb.BeginElement(PdfSharp.UniversalAccessibility.PdfGroupingElementTag.Article);
-                    obj.DrawPDF(gfx, printPlan.scale);
+                    obj.DrawPDF(gfx, printPlan.scale, pdfDotWidth, true);
                     sb.End();
                 }
 
                 foreach (CurveObject obj in layer.items.curveobjs)
                 {
                     sb.BeginElement(PdfSharp.UniversalAccessibility.PdfGroupingElementTag.Article);
-                    obj.DrawPDF(gfx, printPlan.scale);
+                    obj.DrawPDF(gfx, printPlan.scale, pdfLineWidth, true);
                     sb.End();
                 }
 

@@ -1,3 +1,4 @@
+using ObriZa.Entities;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.IO;

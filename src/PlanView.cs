@@ -4799,7 +4799,7 @@ namespace ObriZa
                     canvas.Scale(scale);
                     canvas.Translate(pan.ToSKPoint());
                     var r = layer.DrawAll(this, isCurrentLayer, highQuality);
-                    nrItemsUnderCursor += r.nrItemsUnderCursor;
+                    nrItemsUnderCursor += r.highlightCount;
                 }
             }
 

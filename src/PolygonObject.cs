@@ -1,4 +1,4 @@
-using ObriZa.DataBase;
+
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
 using System;

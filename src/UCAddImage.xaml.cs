@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using static ObriZa.GlobalHelpers;
+
 namespace ObriZa
 {
     public partial class UCAddImage : UserControl

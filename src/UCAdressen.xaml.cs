@@ -828,7 +828,7 @@ namespace ObriZa
             var currentAuthorId = addressExt.plans?.OrderByDescending(p => p.UpdatedAt).FirstOrDefault()?.UserId;
 
             var addressLabel = $"{addressExt.Street} {addressExt.Number}, {addressExt.Municipality}";
-            var dialog = new WKiesDeskundige(addressLabel, allUsers, currentAuthorId, allowClear: true)
+            var dialog = new WKiesDeskundige(addressLabel, allUsers, currentAuthorId, geenToestaan: true)
             {
                 Owner = Window.GetWindow(this)
             };

@@ -1,5 +1,5 @@
 using ACadSharp;
-using ObriZa.APIs;
+
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;

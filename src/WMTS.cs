@@ -7,7 +7,7 @@ using System.Windows;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using XAct;
-using SkiaSharp.Views.Desktop.Extended;
+
 using Serilog;
 using ObriZa.Diagnostics;
 

@@ -13,7 +13,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using XAct;
 using System.Threading.Tasks;
-using SkiaSharp.Views.Desktop.Extended;
+
 using Serilog;
 using ObriZa.Diagnostics;
 

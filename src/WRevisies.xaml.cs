@@ -166,7 +166,7 @@ public partial class WRevisies : Window
         {
             // Every plan version of the revision goes to the trash, not just the shown one.
             foreach (var p in rij.Versies)
-                PlanService.DeletePlan(p.Id, keepInTrash: true);
+                PlanService.DeletePlan(p.Id, isOffline: true);
 
             // Was dit de actieve revisie → kies de resterende als actief.
             if (rij.IsActief)

@@ -1,5 +1,5 @@
 using ObriZa.DB;
-using ObriZa.DB.Entities.Helpers;
+
 using ObriZa.Interface;
 using ObriZa.LocalStorage;
 using ModernWpf.Controls;

@@ -93,7 +93,7 @@ internal static class TokenRefresher
             {
                 var (newToken, user, errorCode) = await AuthProvider.GetJwtToken(username, password).ConfigureAwait(false);
 
-                if (errorCode == AuthErrorCode.None && !string.IsNullOrEmpty(newToken) && user != null)
+                if (errorCode == AuthErrorCode.NoError && !string.IsNullOrEmpty(newToken) && user != null)
                 {
                     // The new token is set before the user record is stored, so retries go out on
                     // it at once.

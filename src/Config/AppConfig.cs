@@ -42,5 +42,12 @@ namespace ObriZa.Config
 
         /// <summary>Version string loaded at startup, used to check for updates.</summary>
         public string AppVersionString { get; set; }
+
+        /// <summary>Addresses of the geo services (WMTS, geolocation v4/v2, parcels, GRB WFS); null keeps the built-in public one.</summary>
+        public string? WmtsUrl { get; set; }
+        public string? GeolocationUrl { get; set; }
+        public string? GeolocationV2Url { get; set; }
+        public string? ParcelUrl { get; set; }
+        public string? WfsUrl { get; set; }
     }
 }

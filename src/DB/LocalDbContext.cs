@@ -21,6 +21,15 @@ public class LocalDbContext : DbContext
     public DbSet<GrbCacheLocal> GrbCache { get; set; }
     public string DbPath { get; }
 
+    /// <summary>
+    /// Every opener of the database file asks for its path here first, so the cipher is chosen
+    /// before the file is opened.
+    /// </summary>
+    static LocalDbContext()
+    {
+        LocalDb.SelectSqlCipher();
+    }
+
 
     /// <summary>
     /// Parameterless path: OnConfiguring supplies the SQLite provider because no options were

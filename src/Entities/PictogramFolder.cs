@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Net.Http.Json;
+using ObriZa.LocalStorage;
 
 namespace ObriZa.Entities;
 
@@ -10,5 +11,16 @@ public class PictogramFolder : DBObject
     /// </summary>
     public string? ParentFolderId { get; set; }
     public string Name { get; set; }
+
+    public PictogramFolder()
+    {
+    }
+
+    public PictogramFolder(PictogramFolderLocal f)
+    {
+        Id = f.Id;
+        Name = f.Name;
+        ParentFolderId = f.ParentFolderId;
+    }
 
 }

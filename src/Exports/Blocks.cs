@@ -12,7 +12,7 @@ namespace ObriZa.Exports
         /// <summary>
         /// Represented by set of 4 float, equal to x1,y1 x2,y2 in a line (Bralatra coordinate).
         /// </summary>
-        public List<(float, float, float, float)> lines = new List<(float, float, float, float)>();
+        public List<(float sx, float sy, float ex, float ey)> lines = new List<(float sx, float sy, float ex, float ey)>();
         /// <summary>
         /// Represeted by (x, y, startAngle, endAngle, radius, isFilled) in a circle (arc) (Bralatra coordinate).
         /// </summary>
@@ -24,7 +24,7 @@ namespace ObriZa.Exports
         /// <summary>
         /// PolyLines.
         /// </summary>
-        public List<(float, float)> polyLinePoints = new List<(float, float)>();
+        public List<(float X, float Y)> polyLinePoints = new List<(float X, float Y)>();
         /// <summary>
         /// Defaults to true, so a polyline is closed unless a symbol clears this; in this file only
         /// the siphon symbol does.

@@ -2,7 +2,6 @@ using System.Text.RegularExpressions;
 using ACadSharp;
 using ACadSharp.IO;
 using ACadSharp.Entities;
-using ACadSharp.Blocks;
 using ACadSharp.Types.Units;
 using CSMath;
 using ObriZa.Entities;
@@ -701,7 +700,7 @@ namespace ObriZa.Exports
             else
             {
                 var fillCol = SKColorToAcadColor(obj.color);
-                if (obj.shape == Shape.circle)
+                if (obj.shape == DotShape.circle)
                 {
 
                     DrawCircle(
@@ -1181,7 +1180,7 @@ namespace ObriZa.Exports
         private Extents SheetFocus(Extents all)
         {
             var focus = new Extents();
-            double hx = planView.homePos.x, hy = planView.homePos.y;
+            double hx = (double)planView.homePos.x, hy = (double)planView.homePos.y;
             var rect = planView.totaalPlanMode ? planView.DrawnBounds() : planView.GetAfdrukBereik();
             if (rect.isValid && rect.max.x > rect.min.x && rect.max.y > rect.min.y)
             {
@@ -1282,7 +1281,7 @@ namespace ObriZa.Exports
             }
 
             // Move to Lambert 72, then add the A0 sheet
-            double dx = planView.homePos.x, dy = planView.homePos.y;
+            double dx = (double)planView.homePos.x, dy = (double)planView.homePos.y;
             // Every model-space entity is shifted by the plan's home position in one pass. The
             // returned extents are measured after the shift, so they are already in Lambert 72
             // metres. This must run after all layers and the legend are drawn, or later entities

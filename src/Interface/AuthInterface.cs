@@ -9,6 +9,10 @@ namespace ObriZa.Interface
     {
         public static void LogOut()
         {
+            ConfigService.SetByKey("lastPassword", "string", "");
+            TokenRefresher.ForgetSessionCredentials();
+            Global.Config.CurrentUser = null;
+            Global.Config.BearerToken = null;
         }
 
         /// <summary>

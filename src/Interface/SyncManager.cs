@@ -256,12 +256,13 @@ namespace ObriZa.Interface
 
                 // MessageBox and Shutdown need the UI thread, and this method may run on a
                 // background thread. Invoke blocks until the user closes the dialog.
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    MessageBox.Show("Je account is gedeactiveerd. Neem contact op met de beheerder.",
-                        Global.Config.CompanyName, MessageBoxButton.OK, MessageBoxImage.Warning);
-                    Application.Current.Shutdown();
-                });
+                if (OperatingSystem.IsWindows() && Application.Current is { } app)
+                    app.Dispatcher.Invoke(() =>
+                    {
+                        MessageBox.Show("Je account is gedeactiveerd. Neem contact op met de beheerder.",
+                            Global.Config.CompanyName, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        app.Shutdown();
+                    });
             }
 
             // When the user was deactivated, the return value is still produced, but the app is

@@ -352,6 +352,20 @@ namespace ObriZa.LocalStorage
                      .ToList();
         }
 
+        /// <summary>
+        /// After an upload: clears the pending mark of the given rows, except rows modified after
+        /// readAt (edited again while the upload ran), which stay pending.
+        /// </summary>
+        public static void ClearModifiedByIds(List<string> ids, DateTime readAt)
+        {
+            if (ids == null || ids.Count == 0) return;
+            using var db = LocalDb.Lease();
+            var rows = db.Addresses.Where(p => ids.Contains(p.Id) && p.ModifiedAt != null && p.ModifiedAt <= readAt).ToList();
+            foreach (var row in rows)
+                row.ModifiedAt = null;
+            db.SaveChanges();
+        }
+
         public static List<string> GetAllDeletedAddressIds()
         {
             using var db = LocalDb.Lease();

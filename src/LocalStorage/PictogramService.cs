@@ -1,3 +1,4 @@
+using ObriZa.Entities;
 using ObriZa.DB;
 using ObriZa.Diagnostics;
 using Microsoft.EntityFrameworkCore;

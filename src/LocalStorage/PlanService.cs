@@ -392,6 +392,22 @@ namespace ObriZa.LocalStorage
         }
 
         /// <summary>
+        /// After an upload: clears the pending mark of the given plans, except plans modified
+        /// after changedAt (saved again while the upload ran), which stay pending.
+        /// </summary>
+        public static void ClearModifiedByIds(List<string> ids, DateTime changedAt)
+        {
+            if (ids == null || ids.Count == 0) return;
+            using (var context = LocalDb.Lease())
+            {
+                var rows = context.Plans.Where(p => ids.Contains(p.Id) && p.ModifiedAt != null && p.ModifiedAt <= changedAt).ToList();
+                foreach (var plan in rows)
+                    plan.ModifiedAt = null;
+                context.SaveChanges();
+            }
+        }
+
+        /// <summary>
         /// Hard-deletes only plans that are still tombstones (DeletedAt != null).
         /// Used after the server acknowledges a deletion so the row is removed locally
         /// without resurrecting live data.

@@ -256,10 +256,10 @@ internal class UserService
                 context.Users.ToList(),
                 changed,
                 deletedIds,
-                keyOfLocal: l => l.Id,
-                keyOfRemote: r => r.Id,
-                isLocalOnlyUnsynced: _ => false,   // server is authoritative
-                update: (l, r) =>
+                localId: l => l.Id,
+                remoteId: r => r.Id,
+                hasPendingChange: _ => false,   // server is authoritative
+                copy: (l, r) =>
                 {
                     // The password hash and LastToken are left untouched, so a delta never removes
                     // offline login for a known user.

@@ -1,0 +1,9 @@
+using Newtonsoft.Json;
+
+namespace ObriZa.Entities;
+
+public class DBObject
+{
+    [JsonProperty("id")]
+    public string Id { get; set; }
+}

@@ -1,0 +1,545 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using ObriZa.Api;
+using ObriZa.Diagnostics;
+using ObriZa.Entities;
+using ObriZa.LocalStorage;
+using Serilog;
+
+namespace ObriZa
+{
+    /// <summary>
+    /// The plan editor: shows the bitmap that PlanView renders, hands mouse, wheel and keys to
+    /// it, and hosts the toolbar and the panels (layers, object palette, property editors,
+    /// images, pictograms).
+    /// </summary>
+    public partial class UCPlan : UserControl
+    {
+        public PlanView plan;
+
+        /// <summary>JSON of the plan as last loaded or saved, to tell whether there are changes.</summary>
+        string savedJson;
+        bool zoomedToFit = false;
+        double dpiScale = 1.0;
+
+        public UCPlan()
+        {
+            InitializeComponent();
+            CBFloor.ItemsSource = new List<string> { "-1", "0", "1", "2", "3" };
+        }
+
+        /// <summary>
+        /// Builds the PlanView for a stored plan: an empty plan gets the default layers, the parcel
+        /// as print area and the GRB base data; otherwise the plan file is read. totaalPlan opens
+        /// an overview plan, which cannot be saved.
+        /// </summary>
+        public async Task initFromPlanAsync(Plan planData, Address address, Project project, bool totaalPlan = false)
+        {
+            using (PerfMetrics.Measure("editor.open"))
+            {
+                PlanView pv;
+                bool isNew = planData.Data == null || planData.Data.Length == 0;
+
+                PlanLoadingManager.Instance.ProgressMessage = "plan inlezen";
+                if (isNew)
+                {
+                    pv = new PlanView(planData);
+                    pv.Setup();
+                }
+                else
+                {
+                    pv = new PlanFile().ReadPlanFromData(planData.Data);
+                }
+
+                pv.planData = planData;
+                pv.planId = planData.Id;
+                pv.projectData = project;
+                pv.totaalPlanMode = totaalPlan;
+                pv.SetPageBounds();
+                pv.AttachToAddress(address);
+                if (!isNew) pv.InsertTotalLayersIfNotExist();
+
+                if (isNew && !totaalPlan)
+                {
+                    try
+                    {
+                        PlanLoadingManager.Instance.ProgressMessage = "perceel en GRB ophalen";
+                        Lot perceel = await AddressProvider.GetAdressLot(address);
+                        if (perceel != null) pv.SetAfdrukbereikForPerceel(perceel, 0.5f);
+
+                        GRBData grbData = await pv.AutoFetchGRB();
+                        if (grbData != null) pv.InsertGRBItems(grbData, true);
+
+                        if (perceel != null) pv.ApplySmartAfdrukbereik(perceel);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Warning(ex, "[UCPlan] No parcel or GRB data for new plan of address {AddressId}", address?.Id);
+                    }
+                }
+
+                Log.Information("[UCPlan] Opened plan {PlanId} (new: {IsNew}, overview: {Overview})", planData.Id, isNew, totaalPlan);
+                SetPlan(pv);
+            }
+        }
+
+        /// <summary>
+        /// Shows a ready PlanView in the editor and joins it to the panels.
+        /// </summary>
+        public void SetPlan(PlanView pv)
+        {
+            zoomedToFit = false;
+            Join(pv);
+            savedJson = plan.ToJSON();
+        }
+
+        void Join(PlanView pv)
+        {
+            plan = pv;
+
+            plan.ForceRedraw = () => plan.isDirty = true;
+            plan.curToolChanged = OnToolChanged;
+            plan.selectionChanged = OnSelectionChanged;
+            plan.selectedFloorChanged = () => CBFloor.Text = plan.toolFloor;
+
+            BSave.Visibility = plan.totaalPlanMode ? Visibility.Collapsed : Visibility.Visible;
+            BPrint.Visibility = plan.afdrukTemplateMode ? Visibility.Collapsed : Visibility.Visible;
+            BGRB.Visibility = plan.afdrukTemplateMode ? Visibility.Collapsed : Visibility.Visible;
+            BImportDXF.Visibility = plan.afdrukTemplateMode ? Visibility.Collapsed : Visibility.Visible;
+            BUndo.Visibility = plan.afdrukTemplateMode ? Visibility.Collapsed : Visibility.Visible;
+            BRedo.Visibility = plan.afdrukTemplateMode ? Visibility.Collapsed : Visibility.Visible;
+            ucAddImage.ucTemplateImages.Visibility = plan.afdrukTemplateMode ? Visibility.Visible : Visibility.Collapsed;
+
+            CBFloor.Text = plan.toolFloor;
+            CBGrid.IsChecked = plan.isGridVisible;
+            CBSnapGrid.IsChecked = plan.isSnapToGrid;
+            CBSnapGRB.IsChecked = plan.isSnapToGRB;
+            CBTiles.IsChecked = plan.showGRB_Tiles;
+            CBAutoNumbering.IsChecked = plan.autoNumbering;
+            CBAutoJumping.IsChecked = plan.autoJumping;
+
+            ucLayers.Laden(plan, this);
+            ucObjectOptions.Laden(plan, this);
+            ucAddImage.Laden(plan);
+            ucPictogrammen.Laden(plan);
+
+            OnToolChanged();
+            OnSelectionChanged(new List<object>());
+
+            if (IsLoaded) ResizeCanvas();
+        }
+
+        void StepCheckpoint(int step)
+        {
+            if (plan.afdrukTemplateMode) return;
+
+            PlanView pv = CheckpointManager.LoadCheckpoint(plan, step);
+            if (pv != null) Join(pv);
+        }
+
+        public bool HasChanges => plan != null && !plan.totaalPlanMode && plan.ToJSON() != savedJson;
+
+        public async Task<bool> Save()
+        {
+            try
+            {
+                if (plan.afdrukTemplateMode)
+                {
+                    PlanFile file = new PlanFile();
+                    file.FromPlan(plan);
+                    plan.afdrukTemplate.Data = file.GetByteArray();
+                    await TemplateProvider.CreateOrUpdate(plan.afdrukTemplate);
+                }
+                else
+                {
+                    await PlanProvider.OverWritePlanFromPlanView(plan.planData, plan);
+                }
+                savedJson = plan.ToJSON();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "[UCPlan] Could not save plan {PlanId}", plan.planId);
+                MessageBox.Show("Het plan kon niet opgeslagen worden: " + ex.Message);
+                return false;
+            }
+        }
+
+        public void ShowRevisionBanner(string text)
+        {
+            RevisionBannerText.Text = text;
+            RevisionBanner.Visibility = Visibility.Visible;
+        }
+
+        public void FocusCanvasOrSelf()
+        {
+            if (!canvasHost.Focus()) Focus();
+        }
+
+        /// <summary>
+        /// Reloads the object palette, whose icons follow the selected layer (BT_ or OT_).
+        /// </summary>
+        public void RefreshToolbox()
+        {
+            ucObjectOptions.Laden(plan, this);
+        }
+
+        /// <summary>
+        /// Checks or unchecks the toolbar button of a tool; checking it also selects that tool.
+        /// </summary>
+        public void ToolbarSetToggleButton(string name, bool state)
+        {
+            foreach (var tb in ToolButtons)
+            {
+                tb.IsChecked = state ? (string)tb.Tag == name : ((string)tb.Tag == name ? false : tb.IsChecked);
+            }
+
+            if (state && Enum.TryParse(name, out PlanTool tool) && plan.curTool != tool)
+            {
+                plan.SetTool(tool, true);
+            }
+        }
+
+        /// <summary>The tool buttons carry their PlanTool name in Tag; the check boxes have none.</summary>
+        IEnumerable<ToggleButton> ToolButtons => toolbar.Children.OfType<ToggleButton>().Where(tb => tb.Tag is string);
+
+        void OnToolChanged()
+        {
+            string name = plan.curTool.ToString();
+            foreach (var tb in ToolButtons)
+            {
+                tb.IsChecked = (string)tb.Tag == name;
+            }
+
+            if (plan.curTool == PlanTool.image) sidePanel.SelectedItem = tabImages;
+            else if (plan.curTool == PlanTool.pictogram) sidePanel.SelectedItem = tabPictograms;
+        }
+
+        void OnSelectionChanged(List<object> selected)
+        {
+            ucEditDot.Visibility = Visibility.Collapsed;
+            ucEditLine.Visibility = Visibility.Collapsed;
+            ucEditLineLeiding.Visibility = Visibility.Collapsed;
+            ucEditCurve.Visibility = Visibility.Collapsed;
+            ucEditTekstObject.Visibility = Visibility.Collapsed;
+            ucEditImage.Visibility = Visibility.Collapsed;
+            TNoSelection.Visibility = Visibility.Visible;
+
+            // Properties are edited for one object at a time.
+            if (selected == null || selected.Count != 1) return;
+
+            Action redraw = () => plan.isDirty = true;
+            UserControl editor = null;
+
+            if (selected[0] is DotObject dot)
+            {
+                ucEditDot.doRedraw = redraw;
+                ucEditDot.propagateAfvoertTypeCallback = o => { plan.PropagateAfvoertType(o); redraw(); };
+                ucEditDot.Setup(dot);
+                editor = ucEditDot;
+            }
+            else if (selected[0] is LineObject line)
+            {
+                if (line.lineType == LineType.leiding || line.lineType == LineType.afvoergeul)
+                {
+                    ucEditLineLeiding.doRedraw = redraw;
+                    ucEditLineLeiding.propagateAfvoertTypeCallback = o => { plan.PropagateAfvoertType(o); redraw(); };
+                    ucEditLineLeiding.Setup(plan.GetCurLayer(), line);
+                    editor = ucEditLineLeiding;
+                }
+                else
+                {
+                    ucEditLine.doRedraw = redraw;
+                    ucEditLine.Setup(line);
+                    editor = ucEditLine;
+                }
+            }
+            else if (selected[0] is CurveObject curve)
+            {
+                ucEditCurve.doRedraw = redraw;
+                ucEditCurve.Setup(curve);
+                editor = ucEditCurve;
+            }
+            else if (selected[0] is TekstObject tekst)
+            {
+                ucEditTekstObject.doRedraw = redraw;
+                ucEditTekstObject.Laden(tekst);
+                editor = ucEditTekstObject;
+            }
+            else if (selected[0] is ImageObject img)
+            {
+                ucEditImage.doRedraw = redraw;
+                ucEditImage.Laden(plan, img);
+                editor = ucEditImage;
+            }
+
+            if (editor != null)
+            {
+                editor.Visibility = Visibility.Visible;
+                TNoSelection.Visibility = Visibility.Collapsed;
+                sidePanel.SelectedItem = tabProperties;
+            }
+        }
+
+        #region canvas
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            CompositionTarget.Rendering += OnRendering;
+            // the state at opening is the first undo step
+            if (plan != null && plan.checkpointNr == 0) CheckpointManager.MakeCheckpoint(plan);
+            ResizeCanvas();
+            FocusCanvasOrSelf();
+        }
+
+        private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+        {
+            CompositionTarget.Rendering -= OnRendering;
+            Mouse.OverrideCursor = null;
+            // Closed on purpose, saved or not: nothing is left for crash recovery.
+            if (plan != null) PlanCheckpointService.CleanUpCheckpointsForPlan(plan.planId);
+        }
+
+        private void OnRendering(object sender, EventArgs e)
+        {
+            if (plan == null || !plan.isDirty) return;
+
+            var bitmap = plan.GetBitmap() as WriteableBitmap;
+            if (bitmap == null) return;
+
+            // In editor mode PlanView.Draw does not lock the bitmap itself.
+            bitmap.Lock();
+            plan.Draw(canvasHost.IsMouseOver, true);
+            bitmap.AddDirtyRect(new Int32Rect(0, 0, bitmap.PixelWidth, bitmap.PixelHeight));
+            bitmap.Unlock();
+        }
+
+        private void CanvasHost_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            ResizeCanvas();
+        }
+
+        /// <summary>
+        /// Renders at device pixels: the bitmap gets the DPI of the screen, so it shows at the size
+        /// of the canvas, and mouse positions are scaled to pixels.
+        /// </summary>
+        void ResizeCanvas()
+        {
+            if (plan == null || canvasHost.ActualWidth < 1 || canvasHost.ActualHeight < 1) return;
+
+            dpiScale = VisualTreeHelper.GetDpi(this).DpiScaleX;
+            // SetSize only creates a Skia surface when there is no canvas, so drop the old one.
+            plan.canvas = null;
+            plan.SetSize((int)(canvasHost.ActualWidth * dpiScale), (int)(canvasHost.ActualHeight * dpiScale), 96 * dpiScale);
+            canvas.Source = plan.GetBitmap();
+
+            if (!zoomedToFit)
+            {
+                plan.DoZoomFit();
+                zoomedToFit = true;
+            }
+            plan.isDirty = true;
+        }
+
+        Vec2f MousePos(MouseEventArgs e)
+        {
+            Point p = e.GetPosition(canvasHost);
+            return new Vec2f((float)(p.X * dpiScale), (float)(p.Y * dpiScale));
+        }
+
+        private void CanvasHost_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            if (plan == null) return;
+            FocusCanvasOrSelf();
+            LayerPopup.IsOpen = false;
+            ucObjectOptions.ClosePopup();
+            canvasHost.CaptureMouse();
+
+            if (e.ChangedButton == MouseButton.Left)
+            {
+                plan.MouseDown(MousePos(e), e.StylusDevice != null);
+            }
+        }
+
+        private void CanvasHost_MouseMove(object sender, MouseEventArgs e)
+        {
+            if (plan == null) return;
+            plan.MouseMove(MousePos(e), e.StylusDevice != null);
+        }
+
+        private void CanvasHost_MouseUp(object sender, MouseButtonEventArgs e)
+        {
+            if (plan == null) return;
+            if (e.ChangedButton == MouseButton.Left)
+            {
+                plan.MouseUp(MousePos(e), e.StylusDevice != null);
+            }
+            canvasHost.ReleaseMouseCapture();
+        }
+
+        private void CanvasHost_MouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            if (plan == null) return;
+            plan.DoZoom(e.Delta > 0 ? 1.1f : 1f / 1.1f, MousePos(e));
+        }
+
+        private void CanvasHost_MouseLeave(object sender, MouseEventArgs e)
+        {
+            if (plan == null) return;
+            plan.isDirty = true;
+        }
+
+        private async void CanvasHost_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (plan == null) return;
+            bool ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
+
+            if (e.Key == Key.Escape) plan.EscapePressed();
+            else if (e.Key == Key.Delete) plan.DoDelete();
+            else if (ctrl && e.Key == Key.C) plan.DoCopy();
+            else if (ctrl && e.Key == Key.X) plan.DoCut();
+            else if (ctrl && e.Key == Key.V) plan.DoPaste();
+            else if (ctrl && e.Key == Key.Z) StepCheckpoint(-1);
+            else if (ctrl && e.Key == Key.Y) StepCheckpoint(1);
+            else if (ctrl && e.Key == Key.S && BSave.Visibility == Visibility.Visible) await Save();
+            else return;
+
+            plan.isDirty = true;
+            e.Handled = true;
+        }
+        #endregion
+
+        #region toolbar
+        private async void BSave_Click(object sender, RoutedEventArgs e)
+        {
+            await Save();
+            FocusCanvasOrSelf();
+        }
+
+        private void BPrint_Click(object sender, RoutedEventArgs e)
+        {
+            // The preview resizes and zooms the plan, so the editor's canvas and view are restored
+            // afterwards.
+            float scale = plan.scale;
+            Vec2f pan = plan.pan;
+            plan.isPrinting = true;
+            try
+            {
+                new WAfdrukVoorbeeld(plan) { Owner = Window.GetWindow(this) }.ShowDialog();
+            }
+            finally
+            {
+                plan.isPrinting = false;
+                ResizeCanvas();
+                plan.scale = scale;
+                plan.pan = pan;
+            }
+        }
+
+        private void ToolButton_Click(object sender, RoutedEventArgs e)
+        {
+            string name = (string)((ToggleButton)sender).Tag;
+            ToolbarSetToggleButton(name, true);
+
+            // The palette shows the options of the chosen tool.
+            string set = name switch
+            {
+                "leiding" or "afvoergeul" => "leiding",
+                "dot" => "put",
+                "arrow" => "arrow",
+                "curve" => "curvePreset",
+                _ => null
+            };
+            if (set != null)
+            {
+                ShowOptionsSet(set);
+            }
+            FocusCanvasOrSelf();
+        }
+
+        private void OptionsSet_Click(object sender, RoutedEventArgs e)
+        {
+            ShowOptionsSet((string)((Button)sender).Tag);
+        }
+
+        void ShowOptionsSet(string set)
+        {
+            ucObjectOptions.optionsSet = set;
+            RefreshToolbox();
+            sidePanel.SelectedItem = tabObjects;
+        }
+
+        private void BUndo_Click(object sender, RoutedEventArgs e) { StepCheckpoint(-1); FocusCanvasOrSelf(); }
+
+        private void BRedo_Click(object sender, RoutedEventArgs e) { StepCheckpoint(1); FocusCanvasOrSelf(); }
+
+        private void BCut_Click(object sender, RoutedEventArgs e) { plan.DoCut(); FocusCanvasOrSelf(); }
+
+        private void BCopy_Click(object sender, RoutedEventArgs e) { plan.DoCopy(); FocusCanvasOrSelf(); }
+
+        private void BPaste_Click(object sender, RoutedEventArgs e) { plan.DoPaste(); FocusCanvasOrSelf(); }
+
+        private void BDelete_Click(object sender, RoutedEventArgs e) { plan.DoDelete(); FocusCanvasOrSelf(); }
+
+        private void BRotate_Click(object sender, RoutedEventArgs e) { plan.DoRotate(90f); FocusCanvasOrSelf(); }
+
+        private void BZoomFit_Click(object sender, RoutedEventArgs e)
+        {
+            plan.DoZoomFit();
+            plan.isDirty = true;
+        }
+
+        private void BLayers_Click(object sender, RoutedEventArgs e)
+        {
+            ucLayers.Laden(plan, this);
+            LayerPopup.IsOpen = !LayerPopup.IsOpen;
+        }
+
+        private void BGRB_Click(object sender, RoutedEventArgs e)
+        {
+            var w = new WGRBData { Owner = Window.GetWindow(this) };
+            w.Setup(plan);
+            if (w.ShowDialog() == true)
+            {
+                plan.InsertGRBItems(w.grbData, true);
+                plan.isDirty = true;
+            }
+        }
+
+        private void BImportDXF_Click(object sender, RoutedEventArgs e)
+        {
+            var w = new WImportDXF { Owner = Window.GetWindow(this) };
+            w.Setup(plan);
+            w.ShowDialog();
+            ucLayers.Laden(plan, this);
+            plan.isDirty = true;
+        }
+
+        private void CBFloor_Changed(object sender, RoutedEventArgs e)
+        {
+            if (plan == null) return;
+            string floor = e is SelectionChangedEventArgs ? CBFloor.SelectedItem as string : CBFloor.Text;
+            if (floor != null) plan.SetFloor(floor);
+        }
+
+        private void ViewOption_Click(object sender, RoutedEventArgs e)
+        {
+            plan.isGridVisible = CBGrid.IsChecked == true;
+            plan.isSnapToGrid = CBSnapGrid.IsChecked == true;
+            plan.isSnapToGRB = CBSnapGRB.IsChecked == true;
+            plan.showGRB_Tiles = CBTiles.IsChecked == true;
+            plan.autoNumbering = CBAutoNumbering.IsChecked == true;
+            plan.autoJumping = CBAutoJumping.IsChecked == true;
+            plan.isDirty = true;
+            FocusCanvasOrSelf();
+        }
+        #endregion
+    }
+}
