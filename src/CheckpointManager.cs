@@ -51,22 +51,28 @@ namespace ObriZa
         }
 
         /// <summary>
-        /// The editor's undo (-1) and redo (+1): the plan one checkpoint back (-1) or forward (+1), keeping the view and the selected
-        /// layer; null when there is none. MakeCheckpoint stores the plan after each edit at
-        /// order checkpointNr and then raises it, so the current state sits at checkpointNr - 1;
-        /// the state at opening is checkpoint 0.
+        /// The editor's undo (-1) and redo (+1): the plan one checkpoint back or forward, keeping
+        /// the view and the selected layer; null when there is none. MakeCheckpoint stores the
+        /// plan after each edit at order checkpointNr and then raises it, so the current state
+        /// sits at checkpointNr - 1, and before the first edit lies the plan as opened or last
+        /// saved (openedData; saving clears the checkpoints and the editor restarts at 0).
         /// </summary>
-        public static PlanView LoadCheckpoint(PlanView current, int step)
+        public static PlanView LoadCheckpoint(PlanView current, int step, byte[] openedData)
         {
             int order = current.checkpointNr - 1 + step;
-            if (order < 0) return null;
+            if (order < -1) return null;
 
             using (PerfMetrics.Measure(step < 0 ? "undo.total" : "redo.total"))
             {
-                PlanCheckpointLocal cp = PlanCheckpointService.FetchCheckpoint(current.planId, order);
-                if (cp == null) return null;
+                byte[] data = openedData;
+                if (order >= 0)
+                {
+                    PlanCheckpointLocal cp = PlanCheckpointService.FetchCheckpoint(current.planId, order);
+                    if (cp == null) return null;
+                    data = cp.Data;
+                }
 
-                PlanView pv = new PlanFile().ReadPlanFromData(cp.Data);
+                PlanView pv = new PlanFile().ReadPlanFromData(data);
                 pv.planData = current.planData;
                 pv.planId = current.planId;
                 pv.projectData = current.projectData;

@@ -27,8 +27,10 @@ namespace ObriZa
 
         /// <summary>JSON of the plan as last loaded or saved, to tell whether there are changes.</summary>
         string savedJson;
+        /// <summary>The plan file as last loaded or saved: the state before the first undo step.</summary>
+        byte[] openedData;
         bool zoomedToFit = false;
-        double dpiScale = 1.0;
+        Vec2f dpiScale = new Vec2f(1, 1);
 
         public UCPlan()
         {
@@ -98,7 +100,7 @@ namespace ObriZa
         {
             zoomedToFit = false;
             Join(pv);
-            savedJson = plan.ToJSON();
+            MarkSaved();
         }
 
         void Join(PlanView pv)
@@ -141,7 +143,7 @@ namespace ObriZa
         {
             if (plan.afdrukTemplateMode) return;
 
-            PlanView pv = CheckpointManager.LoadCheckpoint(plan, step);
+            PlanView pv = CheckpointManager.LoadCheckpoint(plan, step, openedData);
             if (pv != null) Join(pv);
         }
 
@@ -161,8 +163,10 @@ namespace ObriZa
                 else
                 {
                     await PlanProvider.OverWritePlanFromPlanView(plan.planData, plan);
+                    // saving removed the plan's checkpoints: undo restarts from here
+                    plan.checkpointNr = 0;
                 }
-                savedJson = plan.ToJSON();
+                MarkSaved();
                 return true;
             }
             catch (Exception ex)
@@ -171,6 +175,14 @@ namespace ObriZa
                 MessageBox.Show("Het plan kon niet opgeslagen worden: " + ex.Message);
                 return false;
             }
+        }
+
+        void MarkSaved()
+        {
+            savedJson = plan.ToJSON();
+            PlanFile file = new PlanFile();
+            file.FromPlan(plan);
+            openedData = file.GetByteArray();
         }
 
         public void ShowRevisionBanner(string text)
@@ -293,8 +305,6 @@ namespace ObriZa
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             CompositionTarget.Rendering += OnRendering;
-            // the state at opening is the first undo step
-            if (plan != null && plan.checkpointNr == 0) CheckpointManager.MakeCheckpoint(plan);
             ResizeCanvas();
             FocusCanvasOrSelf();
         }
@@ -327,17 +337,17 @@ namespace ObriZa
         }
 
         /// <summary>
-        /// Renders at device pixels: the bitmap gets the DPI of the screen, so it shows at the size
-        /// of the canvas, and mouse positions are scaled to pixels.
+        /// The bitmap is sized in device pixels when canvas DPI scaling is on (Global.GetDPIScale),
+        /// and stretched over the canvas; mouse positions are scaled the same way.
         /// </summary>
         void ResizeCanvas()
         {
             if (plan == null || canvasHost.ActualWidth < 1 || canvasHost.ActualHeight < 1) return;
 
-            dpiScale = VisualTreeHelper.GetDpi(this).DpiScaleX;
+            dpiScale = Global.GetDPIScale();
             // SetSize only creates a Skia surface when there is no canvas, so drop the old one.
             plan.canvas = null;
-            plan.SetSize((int)(canvasHost.ActualWidth * dpiScale), (int)(canvasHost.ActualHeight * dpiScale), 96 * dpiScale);
+            plan.SetSize((int)(canvasHost.ActualWidth * dpiScale.x), (int)(canvasHost.ActualHeight * dpiScale.y), 96);
             canvas.Source = plan.GetBitmap();
 
             if (!zoomedToFit)
@@ -351,7 +361,7 @@ namespace ObriZa
         Vec2f MousePos(MouseEventArgs e)
         {
             Point p = e.GetPosition(canvasHost);
-            return new Vec2f((float)(p.X * dpiScale), (float)(p.Y * dpiScale));
+            return new Vec2f((float)p.X, (float)p.Y) * dpiScale;
         }
 
         private void CanvasHost_MouseDown(object sender, MouseButtonEventArgs e)
@@ -428,7 +438,7 @@ namespace ObriZa
             // The preview resizes and zooms the plan, so the editor's canvas and view are restored
             // afterwards.
             float scale = plan.scale;
-            Vec2f pan = plan.pan;
+            Vec2f pan = new Vec2f(plan.pan.x, plan.pan.y);
             plan.isPrinting = true;
             try
             {

@@ -85,6 +85,20 @@ public class ApiSyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task RejectedToken_IsRenewedBySigningInAgainAndTheCallRetried()
+    {
+        Assert.Equal(AuthErrorCode.NoError, await AuthInterface.TryLogin("admin", "admin"));
+        string good = Global.Config.BearerToken;
+        Global.Config.BearerToken = good[..^4] + "AAAA"; // signature no longer matches: the server answers 401
+
+        Assert.NotNull(await ApiClient.GetAsync<List<Project>>("projects"));
+
+        Assert.Equal(3, Global.Config.BearerToken.Split('.').Length);
+        Assert.NotEqual(good[..^4] + "AAAA", Global.Config.BearerToken);
+        Assert.False(TokenRefresher.IsSessionExpired);
+    }
+
+    [Fact]
     public async Task TryLogin_ServerUnreachable_FallsBackToOfflineLoginUntilTheOfflinePeriodRunsOut()
     {
         Assert.Equal(AuthErrorCode.NoError, await AuthInterface.TryLogin("tekenaar", "tekenaar"));

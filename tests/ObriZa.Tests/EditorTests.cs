@@ -45,8 +45,10 @@ public class EditorTests
 
         var pv = new PlanView(new Plan { Id = "plan-undo", AddressId = "addr-undo", Name = "Schets" }) { planId = "plan-undo" };
         pv.Setup();
-        // what the editor stores when it opens the plan
-        CheckpointManager.MakeCheckpoint(pv);
+        // what the editor keeps of the plan as opened
+        var file = new PlanFile();
+        file.FromPlan(pv);
+        byte[] opened = file.GetByteArray();
         pv.SetTool(PlanTool.line);
         foreach (var (x, y) in new[] { (100f, 100f), (400f, 100f) })
         {
@@ -56,13 +58,13 @@ public class EditorTests
         static int Lines(PlanView p) => p.FindLayer(PlanView.bestaandeToestandStr, LayerType.floor).items.lineobjs.Count;
         Assert.Equal(1, Lines(pv));
 
-        PlanView undone = CheckpointManager.LoadCheckpoint(pv, -1);
+        PlanView undone = CheckpointManager.LoadCheckpoint(pv, -1, opened);
         Assert.Equal(0, Lines(undone));
-        Assert.Null(CheckpointManager.LoadCheckpoint(undone, -1));
+        Assert.Null(CheckpointManager.LoadCheckpoint(undone, -1, opened));
 
-        PlanView redone = CheckpointManager.LoadCheckpoint(undone, 1);
+        PlanView redone = CheckpointManager.LoadCheckpoint(undone, 1, opened);
         Assert.Equal(1, Lines(redone));
         Assert.Equal(pv.checkpointNr, redone.checkpointNr);
-        Assert.Null(CheckpointManager.LoadCheckpoint(redone, 1));
+        Assert.Null(CheckpointManager.LoadCheckpoint(redone, 1, opened));
     }
 }
