@@ -61,8 +61,8 @@ namespace ObriZa
             }
             else
             {
-                MessageBox.Show("Gebruikersnaam of wachtwoord is onjuist.", "Inloggen mislukt",
-                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show("Je sessie is niet langer geldig. Log opnieuw in.", "Sessie verlopen",
+                    MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
     }

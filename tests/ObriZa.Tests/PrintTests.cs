@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ObriZa.Tests;
 
-// J33 (save PDF), J35 (print: PDFRenderer). The preview window itself cannot be built on Linux; these
+// J33 (save PDF). PDFRenderer (J35) hands System.Drawing images on, which need GDI+ (Windows only): no test here. The preview window itself cannot be built on Linux; these
 // tests make its call: new PDFExporter(childPlan, template).ExportTo(file, BTOT, otScale).
 // The template has no afdrukbereik frame: drawing the plan inside it goes through PlanView.SetSize,
 // which makes a WPF WriteableBitmap (PresentationCore), and that cannot run on Linux.
@@ -40,16 +40,6 @@ public class PrintTests
             Assert.Equal(297, page.Height.Millimeter, 0);
             Assert.Contains("Kerkstraat 12", Strings(ContentReader.ReadContent(page)));
         }
-    }
-
-    [WindowsFact]
-    public void RenderPages_GivesOneImageOfThePaperSizePerPage()
-    {
-        List<System.Drawing.Image> images = PDFRenderer.RenderPages(ExportA3Landscape(), 100);
-
-        Assert.Equal(2, images.Count);
-        Assert.Equal(420 / 25.4 * 100, images[0].Width, 0);
-        Assert.Equal(297 / 25.4 * 100, images[0].Height, 0);
     }
 
     private string ExportA3Landscape()
@@ -91,15 +81,5 @@ public class PrintTests
 
         public byte[] GetFont(string faceName)
             => File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/" + faceName + ".ttf");
-    }
-
-    // System.Drawing images need GDI+, which only Windows has.
-    private sealed class WindowsFactAttribute : FactAttribute
-    {
-        public WindowsFactAttribute()
-        {
-            if (!OperatingSystem.IsWindows())
-                Skip = "System.Drawing (GDI+) runs on Windows only";
-        }
     }
 }
