@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -12,6 +13,7 @@ using ObriZa.Api;
 using ObriZa.Diagnostics;
 using ObriZa.Entities;
 using ObriZa.LocalStorage;
+using Newtonsoft.Json.Linq;
 using Serilog;
 
 namespace ObriZa
@@ -25,7 +27,7 @@ namespace ObriZa
     {
         public PlanView plan;
 
-        /// <summary>JSON of the plan as last loaded or saved, to tell whether there are changes.</summary>
+        /// <summary>Snapshot() of the plan as last loaded or saved, to tell whether there are changes.</summary>
         string savedJson;
         /// <summary>The plan file as last loaded or saved: the state before the first undo step.</summary>
         byte[] openedData;
@@ -114,6 +116,7 @@ namespace ObriZa
 
             BSave.Visibility = plan.totaalPlanMode ? Visibility.Collapsed : Visibility.Visible;
             BPrint.Visibility = plan.afdrukTemplateMode ? Visibility.Collapsed : Visibility.Visible;
+            BPrinten.Visibility = plan.afdrukTemplateMode ? Visibility.Collapsed : Visibility.Visible;
             BGRB.Visibility = plan.afdrukTemplateMode ? Visibility.Collapsed : Visibility.Visible;
             BImportDXF.Visibility = plan.afdrukTemplateMode ? Visibility.Collapsed : Visibility.Visible;
             BUndo.Visibility = plan.afdrukTemplateMode ? Visibility.Collapsed : Visibility.Visible;
@@ -132,6 +135,8 @@ namespace ObriZa
             ucObjectOptions.Laden(plan, this);
             ucAddImage.Laden(plan);
             ucPictogrammen.Laden(plan);
+            // UCEditImage reloads its resource list whenever it is loaded, also while collapsed.
+            ucEditImage.Laden(plan, null);
 
             OnToolChanged();
             OnSelectionChanged(new List<object>());
@@ -147,7 +152,41 @@ namespace ObriZa
             if (pv != null) Join(pv);
         }
 
-        public bool HasChanges => plan != null && !plan.totaalPlanMode && plan.ToJSON() != savedJson;
+        public bool HasChanges => plan != null && !plan.totaalPlanMode && Snapshot() != savedJson;
+
+        /// <summary>
+        /// The plan's JSON without its image list, to which the pictogram panel adds the
+        /// pictograms of the folder it shows; with the signatures, which the print preview sets.
+        /// </summary>
+        string Snapshot()
+        {
+            JObject json = JObject.Parse(plan.ToJSON());
+            json.Remove("imageResources");
+            json["existingStateSignature"] = plan.planData?.ExistingStateSignature;
+            json["designedStateSignature"] = plan.planData?.DesignedStateSignature;
+            return json.ToString();
+        }
+
+        bool closeConfirmed;
+
+        /// <summary>
+        /// On closing the host window, unsaved changes are offered for saving; Cancel, or a failed
+        /// save, keeps the window open.
+        /// </summary>
+        public async void ConfirmClose(Window window, CancelEventArgs e)
+        {
+            if (closeConfirmed || !HasChanges) return;
+
+            var answer = MessageBox.Show(window, "Wijzigingen opslaan?", Global.Config.CompanyName, MessageBoxButton.YesNoCancel);
+            if (answer == MessageBoxResult.No) return;
+
+            e.Cancel = true;
+            if (answer == MessageBoxResult.Yes && await Save())
+            {
+                closeConfirmed = true;
+                window.Close();
+            }
+        }
 
         public async Task<bool> Save()
         {
@@ -179,7 +218,7 @@ namespace ObriZa
 
         void MarkSaved()
         {
-            savedJson = plan.ToJSON();
+            savedJson = Snapshot();
             PlanFile file = new PlanFile();
             file.FromPlan(plan);
             openedData = file.GetByteArray();
@@ -450,6 +489,36 @@ namespace ObriZa
                 ResizeCanvas();
                 plan.scale = scale;
                 plan.pan = pan;
+            }
+        }
+
+        /// <summary>
+        /// Prints with the choice last printed from the print preview (PlanPrinter.Remember);
+        /// without one the preview opens to make it.
+        /// </summary>
+        private async void BPrinten_Click(object sender, RoutedEventArgs e)
+        {
+            PlanPrinter.Choice choice = PlanPrinter.Remembered(await TemplateProvider.GetAll());
+            if (choice == null)
+            {
+                BPrint_Click(sender, e);
+                return;
+            }
+
+            Log.Information("[UCPlan] Printing plan {PlanId}: {Choice}", plan.planId, PlanPrinter.Describe(choice));
+            BPrinten.IsEnabled = false;
+            try
+            {
+                await PlanPrinter.PrintAsync(plan, choice);
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "[UCPlan] Printing on {Printer} failed", choice.Printer);
+                MessageBox.Show("Printen op " + choice.Printer + " is mislukt.\n\n" + ex.Message, Global.Config.CompanyName);
+            }
+            finally
+            {
+                BPrinten.IsEnabled = true;
             }
         }
 

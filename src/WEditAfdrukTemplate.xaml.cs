@@ -40,7 +40,7 @@ namespace ObriZa
 			TNaam.Text = inputvalue.Name;
 			// The format combo is editable, so a format outside A4 and A3 loads as free text.
 			CBFormaat.Text = inputvalue.Format;
-			// Orientation is the combo index: 0 is Staand, 1 is Liggend.
+			// Orientation is the combo index: 0 is Liggend, 1 is Staand (as PlanPagina reads it).
 			CBOrient.SelectedIndex = inputvalue.Orientation;
 		}
 

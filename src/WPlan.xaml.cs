@@ -9,8 +9,6 @@ namespace ObriZa
     /// </summary>
     public partial class WPlan : Window
     {
-        bool closeConfirmed = false;
-
         public WPlan(Plan plan) : this(plan, false)
         {
         }
@@ -23,22 +21,9 @@ namespace ObriZa
             Title = totaalPlan ? "Overzichtsplan" : "Plan " + plan.Name;
         }
 
-        /// <summary>
-        /// Unsaved changes are offered for saving; Cancel, or a failed save, keeps the window open.
-        /// </summary>
-        private async void Window_Closing(object sender, CancelEventArgs e)
+        private void Window_Closing(object sender, CancelEventArgs e)
         {
-            if (closeConfirmed || !ucPlan.HasChanges) return;
-
-            var answer = MessageBox.Show(this, "Wijzigingen opslaan?", Global.Config.CompanyName, MessageBoxButton.YesNoCancel);
-            if (answer == MessageBoxResult.No) return;
-
-            e.Cancel = true;
-            if (answer == MessageBoxResult.Yes && await ucPlan.Save())
-            {
-                closeConfirmed = true;
-                Close();
-            }
+            ucPlan.ConfirmClose(this, e);
         }
     }
 }

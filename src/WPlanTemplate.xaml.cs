@@ -11,7 +11,6 @@ namespace ObriZa
     public partial class WPlanTemplate : Window
     {
         public Template template;
-        bool closeConfirmed = false;
 
         public WPlanTemplate(Template t)
         {
@@ -46,19 +45,9 @@ namespace ObriZa
             Title = "Afdruktemplate " + template.GetDescription();
         }
 
-        private async void Window_Closing(object sender, CancelEventArgs e)
+        private void Window_Closing(object sender, CancelEventArgs e)
         {
-            if (closeConfirmed || !ucPlan.HasChanges) return;
-
-            var answer = MessageBox.Show(this, "Wijzigingen opslaan?", Global.Config.CompanyName, MessageBoxButton.YesNoCancel);
-            if (answer == MessageBoxResult.No) return;
-
-            e.Cancel = true;
-            if (answer == MessageBoxResult.Yes && await ucPlan.Save())
-            {
-                closeConfirmed = true;
-                Close();
-            }
+            ucPlan.ConfirmClose(this, e);
         }
     }
 }

@@ -107,6 +107,7 @@ namespace ObriZa.Interface
                             Name = p.Name,
                             Number = p.Number,
                             AgentId = p.AgentId,
+                            IsArchived = p.IsArchived,
                             UpdatedAt = p.UpdatedAt,
                             CreatedAt = p.CreatedAt,
                             AddressCount = localCounts.TryGetValue(p.Id, out var cnt) ? cnt : 0
