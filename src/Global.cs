@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http;
+using PdfSharp.Fonts;
 using Serilog;
 using System.IO;
 using System.Net.Http;
@@ -86,6 +87,26 @@ namespace ObriZa
             }
         }
 
+        /// <summary>
+        /// PDFsharp's Core build finds no font by itself: it takes the Windows fonts, and a family it
+        /// does not know there (any installed family can be picked for a text) is drawn in Arial.
+        /// </summary>
+        public static void SetPdfFonts()
+        {
+            GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+            if (GlobalFontSettings.FallbackFontResolver == null)
+                GlobalFontSettings.FallbackFontResolver = new ArialFontResolver();
+        }
+
+        private sealed class ArialFontResolver : IFontResolver
+        {
+            public FontResolverInfo ResolveTypeface(string familyName, bool bold, bool italic)
+                => new FontResolverInfo(bold ? (italic ? "arialbi" : "arialbd") : (italic ? "ariali" : "arial"));
+
+            public byte[] GetFont(string faceName)
+                => File.ReadAllBytes(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), faceName + ".ttf"));
+        }
+
         public static async Task Startup()
         {
             using (PerfMetrics.Measure("startup.global.total"))
@@ -103,6 +124,7 @@ namespace ObriZa
                     Config = config;
                 }
                 PerfMetrics.EnsureStarted();
+                SetPdfFonts();
                 
                 // Cipher defaults have to be set before any connection is opened, including the
                 // encryption, KDF and schema checks below.

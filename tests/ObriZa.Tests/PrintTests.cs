@@ -19,9 +19,9 @@ public class PrintTests
 
     public PrintTests()
     {
-        // PDFsharp finds no fonts by itself off Windows.
+        // The program's own font set-up takes the Windows fonts; off Windows the DejaVu fonts stand in.
         if (OperatingSystem.IsWindows())
-            GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+            Global.SetPdfFonts();
         else if (GlobalFontSettings.FontResolver == null)
             GlobalFontSettings.FontResolver = new DejaVuFonts();
     }
