@@ -2076,6 +2076,12 @@ namespace ObriZa
                 SetSelectionChanged();
             }
 
+            // A drag of the move, rotate or scale handle or of a curve point is one undo step.
+            if (isInteractingWithControls)
+            {
+                CheckpointManager.MakeCheckpoint(this);
+            }
+
             isPanning = false;
             isDragging = false;
             isSelectingBox = false;

@@ -70,6 +70,9 @@ namespace ObriZa
                 pv.SetPageBounds();
                 pv.AttachToAddress(address);
                 if (!isNew) pv.InsertTotalLayersIfNotExist();
+                // The editor opens on the existing state (a stored plan would open on the hidden print
+                // area), as undo reopens it, so undoing every step leaves no change.
+                if (pv.GetBTLayer() != null) pv.SetSelectedLayer(pv.GetBTLayer());
 
                 if (isNew && !totaalPlan)
                 {
@@ -287,14 +290,17 @@ namespace ObriZa
             // Properties are edited for one object at a time.
             if (selected == null || selected.Count != 1) return;
 
+            // Loading an editor sets its fields and redraws; only the user's changes afterwards are undo steps.
             Action redraw = () => plan.isDirty = true;
+            Action edited = () => { plan.isDirty = true; CheckpointManager.MakeCheckpoint(plan); };
             UserControl editor = null;
 
             if (selected[0] is DotObject dot)
             {
                 ucEditDot.doRedraw = redraw;
-                ucEditDot.propagateAfvoertTypeCallback = o => { plan.PropagateAfvoertType(o); redraw(); };
+                ucEditDot.propagateAfvoertTypeCallback = o => { plan.PropagateAfvoertType(o); edited(); };
                 ucEditDot.Setup(dot);
+                ucEditDot.doRedraw = edited;
                 editor = ucEditDot;
             }
             else if (selected[0] is LineObject line)
@@ -302,14 +308,18 @@ namespace ObriZa
                 if (line.lineType == LineType.leiding || line.lineType == LineType.afvoergeul)
                 {
                     ucEditLineLeiding.doRedraw = redraw;
-                    ucEditLineLeiding.propagateAfvoertTypeCallback = o => { plan.PropagateAfvoertType(o); redraw(); };
+                    ucEditLineLeiding.propagateAfvoertTypeCallback = o => { plan.PropagateAfvoertType(o); edited(); };
                     ucEditLineLeiding.Setup(plan.GetCurLayer(), line);
+                    Rebind(ucEditLineLeiding);
+                    ucEditLineLeiding.doRedraw = edited;
                     editor = ucEditLineLeiding;
                 }
                 else
                 {
                     ucEditLine.doRedraw = redraw;
                     ucEditLine.Setup(line);
+                    Rebind(ucEditLine);
+                    ucEditLine.doRedraw = edited;
                     editor = ucEditLine;
                 }
             }
@@ -317,18 +327,23 @@ namespace ObriZa
             {
                 ucEditCurve.doRedraw = redraw;
                 ucEditCurve.Setup(curve);
+                ucEditCurve.doRedraw = edited;
                 editor = ucEditCurve;
             }
             else if (selected[0] is TekstObject tekst)
             {
                 ucEditTekstObject.doRedraw = redraw;
                 ucEditTekstObject.Laden(tekst);
+                Rebind(ucEditTekstObject);
+                ucEditTekstObject.Picker.refresh();
+                ucEditTekstObject.doRedraw = edited;
                 editor = ucEditTekstObject;
             }
             else if (selected[0] is ImageObject img)
             {
                 ucEditImage.doRedraw = redraw;
                 ucEditImage.Laden(plan, img);
+                ucEditImage.doRedraw = edited;
                 editor = ucEditImage;
             }
 
@@ -338,6 +353,17 @@ namespace ObriZa
                 TNoSelection.Visibility = Visibility.Collapsed;
                 sidePanel.SelectedItem = tabProperties;
             }
+        }
+
+        /// <summary>
+        /// The line and text editors' Setup/Laden do not notify every property their XAML binds to
+        /// (the line type, pipe option and check boxes, font, colour): binding them anew shows the
+        /// selected object's own values instead of the previous one's.
+        /// </summary>
+        static void Rebind(FrameworkElement editor)
+        {
+            editor.DataContext = null;
+            editor.DataContext = editor;
         }
 
         #region canvas
@@ -567,7 +593,7 @@ namespace ObriZa
 
         private void BDelete_Click(object sender, RoutedEventArgs e) { plan.DoDelete(); FocusCanvasOrSelf(); }
 
-        private void BRotate_Click(object sender, RoutedEventArgs e) { plan.DoRotate(90f); FocusCanvasOrSelf(); }
+        private void BRotate_Click(object sender, RoutedEventArgs e) { plan.DoRotate(90f); CheckpointManager.MakeCheckpoint(plan); FocusCanvasOrSelf(); }
 
         private void BZoomFit_Click(object sender, RoutedEventArgs e)
         {
