@@ -848,8 +848,10 @@ namespace ObriZa
             try
             {
                 var latestPlan = await PlanProvider.GetLatestPlanForAddress(address);
-                // Throws NullReferenceException if the address has no plan. It is caught below and
-                // shown as a failed change.
+                // Without a plan (a new plan with no data comes back) nothing is stored: the
+                // exception is caught below and shown as a failed change.
+                if (latestPlan.Data == null || latestPlan.Data.Length == 0)
+                    throw new InvalidOperationException("Address " + address.Id + " has no plan.");
                 latestPlan.UserId = userId;
 
                 await PlanProvider.PlanUploadDataAsync(latestPlan);

@@ -69,9 +69,9 @@ namespace ObriZa
             Address addressB = (CAddressB.SelectedItem as AddressItem).address;
             Plan planA = await PlanProvider.GetLatestPlanForAddress(addressA);
             Plan planB = await PlanProvider.GetLatestPlanForAddress(addressB);
-            // A copy needs a plan on the source address; SetActive(false) is needed on every exit
-            // or Copy stays blocked.
-            if (planA == null)
+            // A copy needs a plan on the source address (without one, GetLatestPlanForAddress gives a
+            // new plan with no data); SetActive(false) is needed on every exit or Copy stays blocked.
+            if (planA == null || planA.Data == null || planA.Data.Length == 0)
             {
                 MessageBox.Show("Dit adres heeft nog geen plan.");
                 SetActive(false);

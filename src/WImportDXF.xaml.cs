@@ -227,10 +227,11 @@ namespace ObriZa
                             var p = GetPoint2(e, new[] { "Position", "InsertionPoint", "Location" });
                             double? heightNullable = GetDouble(e, new[] { "Height", "TextHeight" });
                             // A missing or non-positive height falls back to the global font size.
-                            // An absent rotation counts as 0.
+                            // An absent rotation counts as 0. ACadSharp gives angles in radians, the
+                            // plan in degrees.
                             float height = (float)(heightNullable ?? GlobalSettings.TextFontsize);
                             var rotNullable = GetDouble(e, new[] { "Rotation" });
-                            float rot = (float)(rotNullable ?? 0.0);
+                            float rot = (float)((rotNullable ?? 0.0) * 180.0 / Math.PI);
 
                             var tekst = new TekstObject(text);
                             // Text without a readable position is placed at file origin (0,0) and
@@ -300,8 +301,8 @@ namespace ObriZa
                         {
                             var center = GetPoint2(arc, "Center") ?? new Vec2f(0f, 0f);
                             double? radNullable = GetDouble(arc, "Radius");
-                            double startAngleDbl = GetDouble(arc, "StartAngle") ?? 0.0;
-                            double endAngleDbl = GetDouble(arc, "EndAngle") ?? 0.0;
+                            double startAngleDbl = (GetDouble(arc, "StartAngle") ?? 0.0) * 180.0 / Math.PI;
+                            double endAngleDbl = (GetDouble(arc, "EndAngle") ?? 0.0) * 180.0 / Math.PI;
                             if (radNullable.HasValue && radNullable.Value > 0)
                             {
                                 // Arcs become 24 chords, which is 25 points and therefore 24
@@ -334,7 +335,7 @@ namespace ObriZa
                             }
 
                             var insPos = GetPoint2(insert, new[] { "InsertPoint", "InsertionPoint", "Position", "Location" }) ?? new Vec2f(0f, 0f);
-                            var rotDeg = GetDouble(insert, new[] { "Rotation" }) ?? 0.0;
+                            var rotDeg = (GetDouble(insert, new[] { "Rotation" }) ?? 0.0) * 180.0 / Math.PI;
 
                             // A per-axis scale wins over a uniform "Scale" property, and 1 is used
                             // if neither can be read.
@@ -407,8 +408,8 @@ namespace ObriZa
                                                     float aheight = (float)(heightN ?? GlobalSettings.TextFontsize);
                                                     var arotN = GetDouble(be, new[] { "Rotation" });
                                                     // The text angle adds the insert rotation to the
-                                                    // text's own rotation, and both are in degrees.
-                                                    float arot = (float)((arotN ?? 0.0) + rotDeg);
+                                                    // text's own rotation (read in radians), in degrees.
+                                                    float arot = (float)((arotN ?? 0.0) * 180.0 / Math.PI + rotDeg);
 
                                                     var t2 = new TekstObject(atext) { pos = ap, angle = arot };
 
@@ -478,8 +479,8 @@ namespace ObriZa
                                                 {
                                                     var bcenter = GetPoint2(barc, "Center") ?? new Vec2f(0f, 0f);
                                                     double? brad = GetDouble(barc, "Radius");
-                                                    double bstart = GetDouble(barc, "StartAngle") ?? 0.0;
-                                                    double bend = GetDouble(barc, "EndAngle") ?? 0.0;
+                                                    double bstart = (GetDouble(barc, "StartAngle") ?? 0.0) * 180.0 / Math.PI;
+                                                    double bend = (GetDouble(barc, "EndAngle") ?? 0.0) * 180.0 / Math.PI;
                                                     if (brad.HasValue && brad.Value > 0)
                                                     {
                                                         var bcT = ApplyBlockTransform(bcenter, insPos, scale, rotDeg, blockBase);

@@ -23,7 +23,15 @@ namespace ObriZa.Interface
             var modifiedAgents = AgentService.GetAllModifiedAgents();
             var deletedAgentIds = AgentService.GetAllDeletedAgentIds();
 
-            await syncService.SyncEntities("agents", deletedAgentIds, modifiedAgents);
+            // As for projects: once the server accepted the batch the rows are no longer pending.
+            if (await syncService.SyncEntities("agents", deletedAgentIds, modifiedAgents))
+            {
+                foreach (var deletedAgentId in deletedAgentIds)
+                    AgentService.DeleteAgent(deletedAgentId);
+
+                foreach (var modifiedAgent in modifiedAgents)
+                    AgentService.UpdateAgent(modifiedAgent);
+            }
         }
 
         public static async Task CreateOrUpdate(Agent agent)

@@ -11,8 +11,8 @@ namespace ObriZa.LocalStorage
     public class AgentService
     {
         /// <summary>
-        /// Only Name is refreshed on an existing agent; Image is set only when the row is created.
-        /// An online save leaves ModifiedAt and DeletedAt as they were.
+        /// Name and Image are refreshed on an existing agent. An online save means the server holds
+        /// this state, so it is no longer pending; DeletedAt stays as it was.
         /// </summary>
         public static void UpdateAgent(Agent agent, bool isOffline = false)
         {
@@ -23,6 +23,7 @@ namespace ObriZa.LocalStorage
             if (exist != null)
             {
                 exist.Name = agent.Name;
+                exist.Image = agent.Image;
             }
             else
             {
@@ -30,10 +31,7 @@ namespace ObriZa.LocalStorage
                 db.Add(exist);
             }
 
-            if (isOffline)
-            {
-                exist.ModifiedAt = DateTime.UtcNow;
-            }
+            exist.ModifiedAt = isOffline ? DateTime.UtcNow : null;
             db.SaveChanges();
         }
 

@@ -121,6 +121,30 @@ public class ApiSyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AgentSavedOffline_IsUploadedWithItsLogoOnceTheServerAnswers_AndIsNoLongerPending()
+    {
+        Assert.Equal(AuthErrorCode.NoError, await AuthInterface.TryLogin("admin", "admin"));
+        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        Global.Config.ApiBasePath = $"http://127.0.0.1:{((System.Net.IPEndPoint)closed.LocalEndpoint).Port}/";
+        closed.Stop();
+        ApiClient.Setup();
+
+        string id = NewId();
+        await AgentProvider.CreateOrUpdate(new Agent { Id = id, Name = "Bouwbedrijf", Image = [1, 2] });
+        await AgentProvider.CreateOrUpdate(new Agent { Id = id, Name = "Bouwbedrijf NV", Image = [3, 4] });
+
+        Global.Config.ApiBasePath = BackendServer.BaseUrl;
+        ApiClient.Setup();
+        await AgentProvider.GetAll();
+
+        var onServer = Assert.Single(await ApiClient.GetAsync<List<Agent>>("agents"), a => a.Id == id);
+        Assert.Equal("Bouwbedrijf NV", onServer.Name);
+        Assert.Equal([3, 4], onServer.Image);
+        Assert.Empty(AgentService.GetAllModifiedAgents());
+    }
+
+    [Fact]
     public async Task ExecuteSynchronization_FullThenIncremental_BringsServerRowsInAndPushesLocalChangesUp()
     {
         Assert.Equal(AuthErrorCode.NoError, await AuthInterface.TryLogin("admin", "admin"));

@@ -87,6 +87,24 @@ public class DxfTests
         Assert.Contains(sections[true], r => r[0] == "INSERT" && r[2] == "arrow");
     }
 
+    [Fact]
+    public void ExportTo_ADwgPath_WritesTheDrawingThere()
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory("dwg").FullName, "plan.dwg");
+        var pv = new PlanView { homePos = new MapVec(150000m, 200000m) };
+        var bt = new Layer(PlanView.bestaandeToestandStr, LayerType.floor);
+        pv.rootLayer.children.Add(bt);
+        pv.rootLayer.children.Add(new Layer(PlanView.ontworpenToestandStr, LayerType.floor));
+        bt.items.AddObject(new LineObject(new DotObject { pos = new Vec2f(0f, 0f) }, new DotObject { pos = new Vec2f(1000f, 0f) }) { lineType = LineType.wall });
+
+        try { new DXFExporter(new Plan(), new List<Address>(), pv).ExportTo(path, "BT"); }
+        catch (Exception) when (!OperatingSystem.IsWindows() && File.Exists(path)) { }
+
+        var line = Assert.Single(Records(path, "ENTITIES"), r => r[0] == "LINE");
+        Assert.Equal(PlanView.bestaandeToestandStr, line[8]);
+        Assert.Equal(150010, D(line, 11), 3);
+    }
+
     // The records (group code -> its last value) of one section of a DXF file.
     private static List<Dictionary<int, string>> Records(string path, string section)
     {

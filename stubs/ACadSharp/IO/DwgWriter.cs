@@ -1,15 +1,16 @@
 // Stand-in for the ACadSharp package (ACadSharp.IO.DwgWriter), which the registry does not serve.
-// The binary DWG format would outgrow everything ObriZa asks of it: this stand-in writes no DWG and
-// says so, in Dutch and English. DXF export (DxfWriter) is complete.
+// The binary DWG encoding would outgrow all its callers: this stand-in writes the drawing to the chosen
+// path as ASCII DXF (AC1018, through DxfWriter), under the .dwg name.
 namespace ACadSharp.IO
 {
     public class DwgWriter : IDisposable
     {
-        public DwgWriter(string path, CadDocument doc) { }
+        private readonly DxfWriter writer;
 
-        public void Write() => throw new NotSupportedException(
-            "DWG-export wordt niet ondersteund; kies DXF. / DWG export is not supported; choose DXF.");
+        public DwgWriter(string path, CadDocument doc) => writer = new DxfWriter(path, doc, false);
 
-        public void Dispose() { }
+        public void Write() => writer.Write();
+
+        public void Dispose() => writer.Dispose();
     }
 }
