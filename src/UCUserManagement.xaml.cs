@@ -18,6 +18,15 @@ namespace ObriZa
             ReloadData();
         }
 
+        /// <summary>
+        /// The sync time and app version are shown only in the admin columns "Laatste sync" and
+        /// "App versie", not as columns of their own.
+        /// </summary>
+        private void UserList_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
+        {
+            e.Cancel = e.PropertyName == nameof(User.LastSyncAt) || e.PropertyName == nameof(User.AppVersion);
+        }
+
         private void ApplyPermissionRestrictions()
         {
             // With no current user this counts as non-admin, so admin-only buttons and columns

@@ -59,6 +59,16 @@ namespace ObriZa
                     "Je offline sessie is verlopen. Maak verbinding met het internet om in te loggen.",
                     "Sessie verlopen", MessageBoxButton.OK, MessageBoxImage.Information);
             }
+            else if (status == AuthErrorCode.InvalidCredentials)
+            {
+                MessageBox.Show("Gebruikersnaam of wachtwoord is onjuist.", "Inloggen mislukt",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            else if (status == AuthErrorCode.ApiError)
+            {
+                MessageBox.Show("De server is niet bereikbaar. Controleer je internetverbinding en probeer opnieuw.", "Geen verbinding",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
             else
             {
                 MessageBox.Show("Je sessie is niet langer geldig. Log opnieuw in.", "Sessie verlopen",

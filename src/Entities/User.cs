@@ -26,6 +26,15 @@ public class User
     [JsonProperty("isDeactivated")]
     public bool IsDeactivated { get; set; }
 
+    /// <summary>When the user's app last reported a finished sync (UserProvider.ReportSyncConfirmation), in local time.</summary>
+    [JsonProperty("lastSyncAt")]
+    public DateTime? LastSyncAt { get => lastSyncAt; set => lastSyncAt = value?.ToLocalTime(); }
+    private DateTime? lastSyncAt;
+
+    /// <summary>The app version reported with that sync.</summary>
+    [JsonProperty("appVersion")]
+    public string? AppVersion { get; set; }
+
     public bool isAdmin() => HasRole("admin");
 
     /// <summary>Managers and admins may grant users access to projects.</summary>
