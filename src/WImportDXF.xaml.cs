@@ -231,7 +231,7 @@ namespace ObriZa
                             // plan in degrees.
                             float height = (float)(heightNullable ?? GlobalSettings.TextFontsize);
                             var rotNullable = GetDouble(e, new[] { "Rotation" });
-                            float rot = (float)((rotNullable ?? 0.0) * 180.0 / Math.PI);
+                            float rot = GlobalMath.Rad2Deg((float)(rotNullable ?? 0.0));
 
                             var tekst = new TekstObject(text);
                             // Text without a readable position is placed at file origin (0,0) and
@@ -301,8 +301,8 @@ namespace ObriZa
                         {
                             var center = GetPoint2(arc, "Center") ?? new Vec2f(0f, 0f);
                             double? radNullable = GetDouble(arc, "Radius");
-                            double startAngleDbl = (GetDouble(arc, "StartAngle") ?? 0.0) * 180.0 / Math.PI;
-                            double endAngleDbl = (GetDouble(arc, "EndAngle") ?? 0.0) * 180.0 / Math.PI;
+                            double startAngleDbl = GlobalMath.Rad2Deg((float)(GetDouble(arc, "StartAngle") ?? 0.0));
+                            double endAngleDbl = GlobalMath.Rad2Deg((float)(GetDouble(arc, "EndAngle") ?? 0.0));
                             if (radNullable.HasValue && radNullable.Value > 0)
                             {
                                 // Arcs become 24 chords, which is 25 points and therefore 24
@@ -335,7 +335,7 @@ namespace ObriZa
                             }
 
                             var insPos = GetPoint2(insert, new[] { "InsertPoint", "InsertionPoint", "Position", "Location" }) ?? new Vec2f(0f, 0f);
-                            var rotDeg = (GetDouble(insert, new[] { "Rotation" }) ?? 0.0) * 180.0 / Math.PI;
+                            double rotDeg = GlobalMath.Rad2Deg((float)(GetDouble(insert, new[] { "Rotation" }) ?? 0.0));
 
                             // A per-axis scale wins over a uniform "Scale" property, and 1 is used
                             // if neither can be read.
@@ -409,7 +409,7 @@ namespace ObriZa
                                                     var arotN = GetDouble(be, new[] { "Rotation" });
                                                     // The text angle adds the insert rotation to the
                                                     // text's own rotation (read in radians), in degrees.
-                                                    float arot = (float)((arotN ?? 0.0) * 180.0 / Math.PI + rotDeg);
+                                                    float arot = (float)(GlobalMath.Rad2Deg((float)(arotN ?? 0.0)) + rotDeg);
 
                                                     var t2 = new TekstObject(atext) { pos = ap, angle = arot };
 
@@ -479,8 +479,8 @@ namespace ObriZa
                                                 {
                                                     var bcenter = GetPoint2(barc, "Center") ?? new Vec2f(0f, 0f);
                                                     double? brad = GetDouble(barc, "Radius");
-                                                    double bstart = (GetDouble(barc, "StartAngle") ?? 0.0) * 180.0 / Math.PI;
-                                                    double bend = (GetDouble(barc, "EndAngle") ?? 0.0) * 180.0 / Math.PI;
+                                                    double bstart = GlobalMath.Rad2Deg((float)(GetDouble(barc, "StartAngle") ?? 0.0));
+                                                    double bend = GlobalMath.Rad2Deg((float)(GetDouble(barc, "EndAngle") ?? 0.0));
                                                     if (brad.HasValue && brad.Value > 0)
                                                     {
                                                         var bcT = ApplyBlockTransform(bcenter, insPos, scale, rotDeg, blockBase);
