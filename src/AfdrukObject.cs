@@ -264,12 +264,14 @@ namespace ObriZa
             // The child plan's image is round-tripped through PNG bytes to get an SKBitmap; the
             // result is then stretched into the bounds rectangle, so the aspect ratio follows W
             // and H.
-            SKBitmap bitmap = SKBitmap.FromImage(SKImage.FromEncodedData(ImageResource.imageToByteArray(p.childPlan.GetImage(), System.Drawing.Imaging.ImageFormat.Png)));
-
-            bitmap.SetImmutable();
-            SKPaint paint = new SKPaint();
-            paint.FilterQuality = SKFilterQuality.High;
-            p.canvas.DrawBitmap(bitmap, bounds, paint);
+            using (SKImage image = SKImage.FromEncodedData(ImageResource.imageToByteArray(p.childPlan.GetImage(), System.Drawing.Imaging.ImageFormat.Png)))
+            using (SKBitmap bitmap = SKBitmap.FromImage(image))
+            {
+                bitmap.SetImmutable();
+                SKPaint paint = new SKPaint();
+                paint.FilterQuality = SKFilterQuality.High;
+                p.canvas.DrawBitmap(bitmap, bounds, paint);
+            }
         }
 
         // Signature of the selected print state, falling back to the other state
