@@ -64,7 +64,6 @@ public class UserProvider
             var body = new
             {
                 username = user.Username,
-                password = (string?)null,
                 signatureImage = user.SignatureImage,
                 roles = user.Roles,
                 canAccessAllProjects = user.CanAccessAllProjects,
@@ -125,8 +124,9 @@ public class UserProvider
         }
         catch
         {
-            // Failures are only written to the console; callers cannot tell the delete failed.
+            // Failures are written to the console and passed on to the caller.
             Console.WriteLine($"Error deleting user {userId}");
+            throw;
         }
     }
 }
