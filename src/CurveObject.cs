@@ -1458,9 +1458,9 @@ namespace ObriZa
         private void DrawGrachtTeethPDF(PdfSharp.Drawing.XGraphics gfx, PdfSharp.Drawing.XBrush brush, List<Vec2f> pathPoints, float toothInterval, float toothSize, float startOffset, float phaseOffset, bool flipDirection)
         {
             float nextToothPos = startOffset + phaseOffset;
-            // currentLength starts at nextToothPos, as in DrawWadiTeeth. For the inner row that is
-            // 15 + 50 = 65, so its first tooth lands on the first point of the inner line.
-            float currentLength = nextToothPos;
+            // currentLength starts at 0, as in DrawGrachtTeeth. The phase therefore shifts the
+            // inner row to 15 + 50 = 65 along its line, midway between the outer teeth.
+            float currentLength = 0f;
             bool closed = isClosed;
 
             // Calculate tooth dimensions
@@ -1562,8 +1562,11 @@ namespace ObriZa
                 float segmentStart = currentLength;
                 float segmentEnd = currentLength + segLength;
 
-                // Teeth start at the beginning of this segment
-                nextToothPos = segmentStart;
+                // Find teeth positions along this segment
+                while (nextToothPos < segmentStart)
+                {
+                    nextToothPos += toothInterval;
+                }
 
                 while (nextToothPos < segmentEnd)
                 {
