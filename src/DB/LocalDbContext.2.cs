@@ -70,11 +70,18 @@ public class LocalDbContext : DbContext
 	/// </summary>
 	public List<T> ExecuteRawSql<T>(string sqlQuery, object parameters = null) where T : class
 	{
-		// The connection is the context's own; disposing it here leaves the context holding a
-		// disposed connection, so later queries on this same context can fail.
-		using var connection = Database.GetDbConnection();
-		connection.Open();
-		return connection.Query<T>(sqlQuery, parameters).ToList();
+		// The connection is the context's own; it is opened and closed through the context and
+		// not disposed, so later queries on this same context keep working.
+		var connection = Database.GetDbConnection();
+		Database.OpenConnection();
+		try
+		{
+			return connection.Query<T>(sqlQuery, parameters).ToList();
+		}
+		finally
+		{
+			Database.CloseConnection();
+		}
 	}
 
 	protected override void OnConfiguring(DbContextOptionsBuilder options)
