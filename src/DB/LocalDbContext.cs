@@ -68,12 +68,22 @@ public class LocalDbContext : DbContext
     /// </summary>
     public List<T> ExecuteRawSql<T>(string sqlQuery, object? parameters = null) where T : class
     {
-        // The connection comes from the context and is disposed when this method returns, so a
-        // later EF operation on the same context has to reopen it.
-        using var connection = Database.GetDbConnection();
-        connection.Open();
+        // The connection comes from the context and stays owned by it; it is only closed again
+        // here if this method opened it.
+        var connection = Database.GetDbConnection();
+        var wasClosed = connection.State == System.Data.ConnectionState.Closed;
+        if (wasClosed)
+            connection.Open();
 
-        return connection.Query<T>(sqlQuery, parameters).ToList();
+        try
+        {
+            return connection.Query<T>(sqlQuery, parameters).ToList();
+        }
+        finally
+        {
+            if (wasClosed)
+                connection.Close();
+        }
     }
 
 
