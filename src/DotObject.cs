@@ -389,10 +389,10 @@ namespace ObriZa
 
 		public float GetCustomScaling() {
             float customScale = 1.0f;
-            // Any number format is accepted with the invariant culture, so "1.5" parses the same
-            // on every system locale; a null, empty or unparsable scaleStr gives 1.0, meaning no
-            // scaling.
-            if (float.TryParse(scaleStr, NumberStyles.Any, CultureInfo.InvariantCulture, out customScale)) {
+            // A comma is read as a decimal point and the invariant culture is used, so "1.5" and
+            // "1,5" parse the same on every system locale; a null, empty or unparsable scaleStr
+            // gives 1.0, meaning no scaling.
+            if (float.TryParse(scaleStr?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out customScale)) {
                 return customScale;
             }
             return 1.0f;
