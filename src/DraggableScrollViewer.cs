@@ -443,7 +443,8 @@ namespace ObriZa
 
         private void ScrollViewer_ManipulationCompleted(object sender, ManipulationCompletedEventArgs e)
         {
-            isDragging = false;
+            if (!isPotentialDrag)
+                isDragging = false;
             e.Handled = true;
         }
         #endregion
@@ -740,6 +741,10 @@ namespace ObriZa
 
                 var vAnimation = new DoubleAnimation(currentVerticalOffset, currentVerticalOffset, TimeSpan.Zero);
                 vAnimation.FillBehavior = FillBehavior.Stop;
+
+                // Base values keep the current offsets once the stop animations end
+                this.SetValue(HorizontalScrollOffsetProperty, currentHorizontalOffset);
+                this.SetValue(VerticalScrollOffsetProperty, currentVerticalOffset);
 
                 // Apply the animations to release control of scrolling
                 this.BeginAnimation(HorizontalScrollOffsetProperty, hAnimation);
