@@ -36,7 +36,7 @@ namespace ObriZa.Exports
         }
         private Color SKColorToAcadColor(SKColor input)
         {
-            return new Color(input.Blue, input.Green, input.Red);
+            return new Color(input.Red, input.Green, input.Blue);
         }
         private void DrawLine(ref CadDocument doc, ref ACadSharp.Tables.Layer cadLayer, Vec2f start, Vec2f end, Color lineColor, ACadSharp.Tables.LineType? lineType = null, LineweightType lwt = LineweightType.ByLayer)
         {
@@ -102,14 +102,14 @@ namespace ObriZa.Exports
             // from start. Once less than 1.5 block heights remain, the instance is stretched or
             // shrunk to the remaining length instead of leaving a short gap. For example, with
             // boxHeight 10 and length 23, the second step has 13 left, so its Y scale is 1.3. The
-            // loop stops after that step because 3 is then subtracted below zero... the next pass
-            // still runs with 3 left and draws a 0.3-scaled instance.
+            // loop stops after that step, because the stretched instance covers the rest.
             while (distanceToTravel > 0)
             {
                 float heightMultiplier = 1;
                 if (distanceToTravel < (boxHeight * 1.5f))
                 {
                     heightMultiplier = (float)(distanceToTravel / boxHeight);
+                    distanceToTravel = 0;
                 }
                 // Positions come from the step count times boxHeight rather than an accumulated
                 // pos. This keeps float drift from building up along long lines.
