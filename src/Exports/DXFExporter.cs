@@ -100,9 +100,8 @@ namespace ObriZa.Exports
 
         private ACadSharp.Color SKColorToAcadColor(SKColor input)
         {
-            // The channels are passed as blue, green, red. This swap is needed because SKColor and
-            // ACadSharp.Color order them differently.
-            return new ACadSharp.Color(input.Blue, input.Green, input.Red);
+            // The channels are passed as red, green, blue, the order ACadSharp.Color expects.
+            return new ACadSharp.Color(input.Red, input.Green, input.Blue);
         }
 
         private void DrawLine(

@@ -83,8 +83,7 @@ namespace ACadSharp
     }
 
     /// <summary>
-    /// An AutoCAD colour index (0 by block, 256 by layer) or a true colour. The true colour takes its
-    /// channels as blue, green, red: the order the exporter passes an SKColor's channels in.
+    /// An AutoCAD colour index (0 by block, 256 by layer) or a true colour given as red, green, blue.
     /// </summary>
     public readonly struct Color
     {
@@ -92,14 +91,14 @@ namespace ACadSharp
         private readonly int value;
 
         public Color(short index) => value = index;
-        public Color(byte b, byte g, byte r) => value = TrueColorFlag | r << 16 | g << 8 | b;
+        public Color(byte r, byte g, byte b) => value = TrueColorFlag | r << 16 | g << 8 | b;
 
         public static Color ByBlock => new(0);
         internal static Color ByLayer => new(256);
         internal bool IsTrueColor => (value & TrueColorFlag) != 0;
         internal short Index => IsTrueColor ? (short)7 : (short)value;
         internal int Rgb => value & 0xFFFFFF;
-        internal static Color FromRgb(int rgb) => new((byte)rgb, (byte)(rgb >> 8), (byte)(rgb >> 16));
+        internal static Color FromRgb(int rgb) => new((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
     }
 
     /// <summary>Line weights in hundredths of a millimetre, with the DXF codes for by layer/by block/default.</summary>
