@@ -41,9 +41,9 @@ namespace ObriZa
             // A missing "w" or "h" gives 0 here. The minimum size is not applied on this path.
             W = DataHelpers.GetInt(jObject, "w", 0);
             H = DataHelpers.GetInt(jObject, "h", 0);
-            // Throws if "pos" is missing or null, even though the writers emit null when pos is
-            // null.
-            pos = new Vec2f(jObject["pos"].ToString());
+            // A missing or null "pos", which the writers emit when pos is null, gives the origin.
+            JToken posToken = jObject["pos"];
+            pos = (posToken == null || posToken.Type == JTokenType.Null) ? new Vec2f(0, 0) : new Vec2f(posToken.ToString());
             angle = DataHelpers.GetFloat(jObject, "angle", 0);
         }
 
