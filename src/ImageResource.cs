@@ -153,6 +153,7 @@ namespace ObriZa
             {
                 importImage = System.Drawing.Image.FromFile(filename);
                 image = ScaleImage(importImage, maxPixels, maxPixels);
+                importImage.Dispose();
             }
             else
             {
@@ -184,6 +185,7 @@ namespace ObriZa
             var importStream = new MemoryStream(dt);
             var importImage = System.Drawing.Image.FromStream(importStream);
             image = ScaleImage(importImage, maxPixels, maxPixels);
+            importImage.Dispose();
             var bytes = imageToByteArray(image, imgform);
             uniqueID = ID;
             cachedFileBytes = bytes; // normalized image bytes for direct embedding
