@@ -18,12 +18,13 @@ public static class SyncManager
             progress.Report(100);
             return false;
         }
-        // Only the users step is wrapped in try; an exception in any other step leaves isSyncing
-        // true, so later syncs and background uploads stay blocked.
+        // Only the users step catches its own exception; an exception in any other step goes to
+        // the caller, and isSyncing is cleared on the way out.
         isSyncing = true;
 
         progress.Report(0);
         using var _total = PerfMetrics.Measure("syncmgr.exec.total");
+        try {
 
         using (PerfMetrics.Measure("syncmgr.agents")) await AgentProvider.GetAll();
         progress.Report(10);
@@ -55,8 +56,9 @@ public static class SyncManager
 
         using (PerfMetrics.Measure("syncmgr.wmts.capabilities")) await Global.wmtsService.GetCapabilities();
         progress.Report(100);
-
-        isSyncing = false;
+        } finally {
+            isSyncing = false;
+        }
 
         var counts = GetSyncCounts();
         Log.Information(
