@@ -179,6 +179,7 @@ namespace ObriZa.LocalStorage
 
                 foreach (var plan in plans)
                 {
+                    plan.CalcMD5();
                     // Looked up in the in-memory list, so each incoming plan costs a linear scan;
                     // n plans against m rows is about n×m comparisons.
                     var existingPlan = existingPlans.FirstOrDefault(p => p.Id == plan.Id);
@@ -198,14 +199,13 @@ namespace ObriZa.LocalStorage
                         existingPlan.RevisionNumber ??= plan.RevisionNumber;
                         existingPlan.UpdatedAt = plan.UpdatedAt;
                         existingPlan.CreatedAt = plan.CreatedAt;
-                        // Unlike SetPlan, Md5 is neither computed nor copied here, so updated rows
-                        // keep their old hash and new rows start with a null one.
+                        // As in SetPlan, Md5 is computed and copied so the hash matches the data.
+                        existingPlan.Md5 = plan.Md5;
                         context.Update(existingPlan);
                     }
                     else
                     {
-                        // Rows added here carry no Md5; PrepareMD5 only backfills them while the
-                        // persisted verified flag is still unset.
+                        // Rows added here carry the Md5 computed above.
                         PlanLocal newPlan = new()
                         {
                             Id = plan.Id,
@@ -216,6 +216,7 @@ namespace ObriZa.LocalStorage
                             ExistingStateSignature = plan.ExistingStateSignature,
                             DesignedStateSignature = plan.DesignedStateSignature,
                             RevisionNumber = plan.RevisionNumber,
+                            Md5 = plan.Md5,
                             UpdatedAt = plan.UpdatedAt,
                             CreatedAt = plan.CreatedAt,
                         };
