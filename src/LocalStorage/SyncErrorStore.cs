@@ -46,6 +46,10 @@ internal static class SyncErrorStore
 
     private static readonly object _lock = new object();
 
+    // Set by LoadAll while holding _lock; true when the last read of the store failed. An
+    // unreadable stored value does not count: the store then starts empty.
+    private static bool _lastLoadFailed;
+
     /// <summary>
     /// Entity type and id form one key, so equal ids of different types never collide. For example,
     /// "Project" and "42" give "Project:42".
@@ -58,6 +62,7 @@ internal static class SyncErrorStore
         // it.
         lock (_lock)
         {
+            _lastLoadFailed = false;
             try
             {
                 var config = ConfigService.GetByKey(ConfigKey);
@@ -73,6 +78,7 @@ internal static class SyncErrorStore
             catch (Exception ex)
             {
                 Log.Warning(ex, "[SyncErrorStore] Could not read sync errors; starting empty");
+                _lastLoadFailed = ex is not JsonException;
                 return new Dictionary<string, SyncErrorEntry>();
             }
         }
@@ -102,6 +108,7 @@ internal static class SyncErrorStore
         lock (_lock)
         {
             var all = LoadAll();
+            if (_lastLoadFailed) return;
             var key = Key(entityType, entityId);
 
             if (!all.TryGetValue(key, out var entry))
