@@ -481,63 +481,63 @@ namespace ObriZa
             InsertPutOption(new ObjectSettings("BT ref verslag", "BT_rPutOtherRefVerslag", "", GlobalStyle.greenColor, 1, defaultRoundPutRadius * .55f));
             InsertPutOption(new ObjectSettings("OT ref verslag", "OT_rPutOtherRefVerslag", "", GlobalStyle.greenColor, GlobalStyle.OTThickness, defaultRoundPutRadius * .55f));
 
-            InsertOptionCat("natuursteen", "sPutOtherNatuursteen");
+            InsertOptionCat("natuursteen", "imPutOtherNatuursteen");
             #region natuursteen
             // Surface-material icons all use size 90, black, and no inner text.
             InsertPutOption(new ObjectSettings("BT natuursteen", "BT_imPutOtherNatuursteen", "", GlobalStyle.blackColor, 1, defaultSoilIconSize));
             InsertPutOption(new ObjectSettings("OT natuursteen", "OT_imPutOtherNatuursteen", "", GlobalStyle.blackColor, GlobalStyle.OTThickness, defaultSoilIconSize));
             #endregion
-            InsertOptionCat("asfalt", "sPutOtherAsfalt");
+            InsertOptionCat("asfalt", "imPutOtherAsfalt");
             #region asfalt
             InsertPutOption(new ObjectSettings("BT asfalt", "BT_imPutOtherAsfalt", "", GlobalStyle.blackColor, 1, defaultSoilIconSize));
             InsertPutOption(new ObjectSettings("OT asfalt", "OT_imPutOtherAsfalt", "", GlobalStyle.blackColor, GlobalStyle.OTThickness, defaultSoilIconSize));
             #endregion
-            InsertOptionCat("steenslag", "sPutOtherSteenslag");
+            InsertOptionCat("steenslag", "imPutOtherSteenslag");
             #region steenslag
             InsertPutOption(new ObjectSettings("BT steenslag", "BT_imPutOtherSteenslag", "", GlobalStyle.blackColor, 1, defaultSoilIconSize));
             InsertPutOption(new ObjectSettings("OT steenslag", "OT_imPutOtherSteenslag", "", GlobalStyle.blackColor, GlobalStyle.OTThickness, defaultSoilIconSize));
             #endregion
-            InsertOptionCat("cementbeton", "sPutOtherCementbeton");
+            InsertOptionCat("cementbeton", "imPutOtherCementbeton");
             #region cementbeton
             InsertPutOption(new ObjectSettings("BT cementbeton", "BT_imPutOtherCementbeton", "", GlobalStyle.blackColor, 1, defaultSoilIconSize));
             InsertPutOption(new ObjectSettings("OT cementbeton", "OT_imPutOtherCementbeton", "", GlobalStyle.blackColor, GlobalStyle.OTThickness, defaultSoilIconSize));
             #endregion
-            InsertOptionCat("kasseien", "sPutOtherKasseien");
+            InsertOptionCat("kasseien", "imPutOtherKasseien");
             #region kasseien
             InsertPutOption(new ObjectSettings("BT kasseien", "BT_imPutOtherKasseien", "", GlobalStyle.blackColor, 1, defaultSoilIconSize));
             InsertPutOption(new ObjectSettings("OT kasseien", "OT_imPutOtherKasseien", "", GlobalStyle.blackColor, GlobalStyle.OTThickness, defaultSoilIconSize));
             #endregion
-            InsertOptionCat("bodembedekkers", "sPutOtherBodembedekkers");
+            InsertOptionCat("bodembedekkers", "imPutOtherBodembedekkers");
             #region bodembedekkers
             InsertPutOption(new ObjectSettings("BT bodembedekkers", "BT_imPutOtherBodembedekkers", "", GlobalStyle.blackColor, 1, defaultSoilIconSize));
             InsertPutOption(new ObjectSettings("OT bodembedekkers", "OT_imPutOtherBodembedekkers", "", GlobalStyle.blackColor, GlobalStyle.OTThickness, defaultSoilIconSize));
             #endregion
-            InsertOptionCat("grasdallen", "sPutOtherGrasdallen");
+            InsertOptionCat("grasdallen", "imPutOtherGrasdallen");
             #region grasdallen
             InsertPutOption(new ObjectSettings("BT grasdallen", "BT_imPutOtherGrasdallen", "", GlobalStyle.blackColor, 1, defaultSoilIconSize));
             InsertPutOption(new ObjectSettings("OT grasdallen", "OT_imPutOtherGrasdallen", "", GlobalStyle.blackColor, GlobalStyle.OTThickness, defaultSoilIconSize));
             #endregion
-            InsertOptionCat("tegels", "sPutOtherTegels");
+            InsertOptionCat("tegels", "imPutOtherTegels");
             #region tegels
             InsertPutOption(new ObjectSettings("BT tegels", "BT_imPutOtherTegels", "", GlobalStyle.blackColor, 1, defaultSoilIconSize));
             InsertPutOption(new ObjectSettings("OT tegels", "OT_imPutOtherTegels", "", GlobalStyle.blackColor, GlobalStyle.OTThickness, defaultSoilIconSize));
             #endregion
-            InsertOptionCat("boom", "sPutOtherBoom");
+            InsertOptionCat("boom", "imPutOtherBoom");
             #region boom
             InsertPutOption(new ObjectSettings("BT boom", "BT_imPutOtherBoom", "", GlobalStyle.blackColor, 1, defaultSoilIconSize));
             InsertPutOption(new ObjectSettings("OT boom", "OT_imPutOtherBoom", "", GlobalStyle.blackColor, GlobalStyle.OTThickness, defaultSoilIconSize));
             #endregion
-            InsertOptionCat("betonstraatstenen", "sPutOtherBetonstraatstenen");
+            InsertOptionCat("betonstraatstenen", "imPutOtherBetonstraatstenen");
             #region betonstraatstenen
             InsertPutOption(new ObjectSettings("BT betonstraatstenen", "BT_imPutOtherBetonstraatstenen", "", GlobalStyle.blackColor, 1, defaultSoilIconSize));
             InsertPutOption(new ObjectSettings("OT betonstraatstenen", "OT_imPutOtherBetonstraatstenen", "", GlobalStyle.blackColor, GlobalStyle.OTThickness, defaultSoilIconSize));
             #endregion
-            InsertOptionCat("afsluiting", "sPutOtherAfsluiting");
+            InsertOptionCat("afsluiting", "imPutOtherAfsluiting");
             #region afsluiting
             InsertPutOption(new ObjectSettings("BT afsluiting", "BT_imPutOtherAfsluiting", "", GlobalStyle.blackColor, 1, defaultSoilIconSize));
             InsertPutOption(new ObjectSettings("OT afsluiting", "OT_imPutOtherAfsluiting", "", GlobalStyle.blackColor, GlobalStyle.OTThickness, defaultSoilIconSize));
             #endregion
-            InsertOptionCat("haag", "sPutOtherHaag");
+            InsertOptionCat("haag", "imPutOtherHaag");
             #region haag
             InsertPutOption(new ObjectSettings("BT haag", "BT_imPutOtherHaag", "", GlobalStyle.blackColor, 1, defaultSoilIconSize));
             InsertPutOption(new ObjectSettings("OT haag", "OT_imPutOtherHaag", "", GlobalStyle.blackColor, GlobalStyle.OTThickness, defaultSoilIconSize));
