@@ -282,9 +282,11 @@ public static class PlanProvider
             var missingPlans = new List<string>();
             using (PerfMetrics.Measure("provider.plan.syncall.diff"))
             {
+                // Plans still marked modified locally keep their unsent edits and are not downloaded.
+                var localModifiedIds = new HashSet<string>(PlanService.GetAllModifiedPlans().Select(p => p.Id));
                 foreach (var eph in externalPlanHashes)
                 {
-                    if (!localPlanLookup.Contains((eph.Id, eph.Hash)))
+                    if (!localModifiedIds.Contains(eph.Id) && !localPlanLookup.Contains((eph.Id, eph.Hash)))
                         missingPlans.Add(eph.Id);
                 }
             }
