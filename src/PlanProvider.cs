@@ -147,7 +147,8 @@ namespace ObriZa
         /// </summary>
         public static string DeskundigeAfterSave(string userId, bool hadDrawnContent, bool hasDrawnContent)
         {
-            if (!hadDrawnContent && hasDrawnContent && Global.Config.CurrentUser != null)
+            if (!hadDrawnContent && hasDrawnContent && Global.Config.CurrentUser != null
+                && (string.IsNullOrEmpty(userId) || userId == Global.Config.CurrentUser.Id))
             {
                 return Global.Config.CurrentUser.Id;
             }
