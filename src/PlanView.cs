@@ -682,11 +682,11 @@ namespace ObriZa
         /// </summary>
         public List<string> GetAllUsedImages()
         {
-            // Only direct children of the root are scanned, and duplicates are kept. The result
+            // Every layer in the tree is scanned, and duplicates are kept. The result
             // has one entry per image object.
             List<string> lijst = new List<string>();
 
-            foreach (var child in rootLayer.children)
+            foreach (var child in GetOrderedLayerList())
                 foreach (var imgObj in child.items.imageobjs)
                 {
                     lijst.Add(imgObj.resourceID);
@@ -859,12 +859,10 @@ namespace ObriZa
 
                 bitmap = new System.Windows.Media.Imaging.WriteableBitmap(width, height, dpi, dpi, System.Windows.Media.PixelFormats.Bgra32, BitmapPalettes.Halftone256Transparent);
 
-                if (canvas == null)
-                {
-                    var imageInfo = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul);
-                    surface = SKSurface.Create(imageInfo, bitmap.BackBuffer, width * 4);
-                    canvas = surface.Canvas;
-                }
+                surface?.Dispose();
+                var imageInfo = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul);
+                surface = SKSurface.Create(imageInfo, bitmap.BackBuffer, width * 4);
+                canvas = surface.Canvas;
 
                 isDirty = true;
             }
@@ -4885,6 +4883,7 @@ namespace ObriZa
             PngBitmapEncoder encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(bitmap));
             encoder.Save(outStream);
+            outStream.Position = 0;
             
             return System.Drawing.Image.FromStream(outStream);
         }
