@@ -184,6 +184,8 @@ namespace ObriZa
                     }
                 }
             }
+            segmentList1 = segmentList1.OrderBy(l => segmentIDs.IndexOf(l.tempID)).ToList();
+            segmentList2 = segmentList2.OrderBy(l => segmentIDs2.IndexOf(l.tempID)).ToList();
             segments = segmentList1.ToArray();
             // segments2 is always set here, possibly to an empty array, unlike the two-list
             // constructor which leaves it null.
@@ -327,10 +329,10 @@ namespace ObriZa
                 List<DotObject> seg2 = doList[1];
                 if (seg2.Count > 0)
                 {
-                    // Winding fill only leaves the inner figure unfilled when it runs opposite to
-                    // the outer one; the ring order from the segment chain is not forced either
+                    // Alternate fill leaves the inner figure unfilled whichever direction it runs;
+                    // the ring order from the segment chain is not forced either
                     // way.
-                    pts.FillMode = PdfSharp.Drawing.XFillMode.Winding;
+                    pts.FillMode = PdfSharp.Drawing.XFillMode.Alternate;
                     Vec2f pos = seg2[0].pos;
                     pts.StartFigure();
                     pts.AddLine(pos.x, pos.y, pos.x, pos.y);
