@@ -330,6 +330,7 @@ namespace ObriZa
             var address = addresses.Find(x => x.Id == plan.AddressId);
             if (address == null)
             {
+                PlanLoadingManager.Instance.UnlockLoading();
                 System.Windows.MessageBox.Show("Adres niet gevonden.");
                 return;
             }
