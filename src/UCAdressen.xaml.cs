@@ -333,11 +333,14 @@ namespace ObriZa
 
         /// <summary>
         /// Returns, in order, the ListView selection (remembering it), the remembered row, then the
-        /// first checked row. The remembered row refers to an object from an earlier bind, so after
-        /// a reload it can be a row no longer in the list.
+        /// first checked row. The remembered row is looked up again by Id in the current list, and
+        /// is forgotten when it is no longer there.
         /// </summary>
         public AddressExtended TryGetLastSelected()
         {
+            if (LastSelected != null)
+                LastSelected = addressesExt.Find(x => x.Id == LastSelected.Id);
+
             if (IR.SelectedItem != null)
             {
                 LastSelected = IR.SelectedItem as AddressExtended;
