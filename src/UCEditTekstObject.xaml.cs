@@ -50,6 +50,7 @@ namespace ObriZa
                 if (font.Source == o.fontName)
                 {
                     _selectedvalue = font;
+                    RaisePropertyChanged(nameof(selectedvalue));
                     break;
                 }
             }
