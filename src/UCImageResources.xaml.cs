@@ -131,6 +131,7 @@ namespace ObriZa
                 {
                     curPlan.imageResources.RemoveResource(selectedID);
                     selectedID = "";
+                    selectionChanged();
                     Reload();
                 }
             }
