@@ -49,7 +49,14 @@ namespace ObriZa
             var progressIndicator = new Progress<int>(x => loader.Value = x);
 
             // execute sync to server
-            await Task.Run(() => SyncManager.ExecuteSynchronization(progressIndicator, true));
+            try
+            {
+                await Task.Run(() => SyncManager.ExecuteSynchronization(progressIndicator, true));
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "[UCSync] Synchronization failed");
+            }
 
             // refresh view
             loader.Visibility = Visibility.Hidden;
