@@ -168,16 +168,28 @@ namespace ObriZa
                 if (p != null)
                 {
                     isRecovering = true;
-                    // The restored plan gets a fresh Id and takes revision and name from the
-                    // current latest plan, so it is stored as a new plan instead of overwriting
-                    // the history entry.
-                    p.Id = Guid.NewGuid().ToString();
-                    Plan latestPlan = await PlanProvider.GetLatestPlanForAddress(address);
-                    p.RevisionNumber = latestPlan.Revision;
-                    p.Name = latestPlan.Name;
-                    await PlanProvider.PlanUploadDataAsync(p);
-                    await PlanProvider.SetActivePlanAsync(address, p.Id);
-                    isRecovering = false;
+                    try
+                    {
+                        // The restored plan gets a fresh Id and takes revision and name from the
+                        // current latest plan, so it is stored as a new plan instead of overwriting
+                        // the history entry.
+                        p.Id = Guid.NewGuid().ToString();
+                        Plan latestPlan = await PlanProvider.GetLatestPlanForAddress(address);
+                        p.RevisionNumber = latestPlan.Revision;
+                        p.Name = latestPlan.Name;
+                        await PlanProvider.PlanUploadDataAsync(p);
+                        await PlanProvider.SetActivePlanAsync(address, p.Id);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex, "[WAddressHistory] Could not recover plan {PlanId}", p.Id);
+                        MessageBox.Show("Het plan kon niet teruggezet worden: " + ex.Message);
+                        return;
+                    }
+                    finally
+                    {
+                        isRecovering = false;
+                    }
                     MessageBox.Show("Plan succesvol teruggezet.");
                     Reload();
                 }
