@@ -187,7 +187,7 @@ namespace ObriZa
 			{
 				plan.canvas = null;
 				plan.childPlan.canvas = null;
-				plan.SetSize((int)canvas.ActualWidth, (int)canvas.ActualHeight, 96);
+				plan.SetSize((int)(canvas.ActualWidth * Global.GetDPIScale().x), (int)(canvas.ActualHeight * Global.GetDPIScale().y), 96);
 				ReDraw();
 			}
 		}
@@ -236,8 +236,7 @@ namespace ObriZa
 				GeneratePDF(filename, BTOT);
 				// GetPlanImage leaves the plan sized for print. Reloading resizes it back to the
 				// preview canvas.
-				HerlaadAfdrukvoorbeeld();
-				ReDraw();
+				Refresh();
 			}
 		}
 		private void DrawPDFPage(PdfDocument document, string BTOT = "BT")
@@ -321,6 +320,7 @@ namespace ObriZa
 			// Convert System.Drawing.Image to XImage
 			MemoryStream stream = new MemoryStream();
 			image.Save(stream, ImageFormat.Jpeg);
+			stream.Position = 0;
 			XImage img = XImage.FromStream(stream);
 			gfx.DrawImage(img, 0, 0, gfx.PageSize.Width, gfx.PageSize.Height);
 		}
