@@ -186,7 +186,8 @@ namespace ObriZa
             {
                 BitmapSource b = plan.GetBitmap();
                 if (b != null)
-                    e.Surface.Canvas.DrawBitmap(b.ToSKBitmap(), new SKPoint(0, 0));
+                    using (SKBitmap skb = b.ToSKBitmap())
+                        e.Surface.Canvas.DrawBitmap(skb, new SKPoint(0, 0));
             }
         }
 
@@ -197,7 +198,7 @@ namespace ObriZa
             {
                 plan.canvas = null;
                 plan.childPlan.canvas = null;
-                plan.SetSize((int)canvas.ActualWidth, (int)canvas.ActualHeight, 96);
+                plan.SetSize((int)(canvas.ActualWidth * Global.GetDPIScale().x), (int)(canvas.ActualHeight * Global.GetDPIScale().y), 96);
                 ReDraw();
             }
         }
