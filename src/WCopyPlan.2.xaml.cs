@@ -68,6 +68,8 @@ namespace ObriZa
             ObriZa.Entities.Address addressA = (CAddressA.SelectedItem as AddressItem).address;
             ObriZa.Entities.Address addressB = (CAddressB.SelectedItem as AddressItem).address;
 
+            try
+            {
             ObriZa.Entities.Plan? planA = await PlanProvider.GetLatestPlanForAddress(addressA);
             ObriZa.Entities.Plan? planB = await PlanProvider.GetLatestPlanForAddress(addressB);
 
@@ -149,6 +151,12 @@ namespace ObriZa
             await PlanProvider.PlanUploadDataAsync(planB);
             SetActive(false);
             MessageBox.Show("Plan successvol gekopiëerd.");
+            }
+            catch (Exception ex)
+            {
+                SetActive(false);
+                MessageBox.Show(ex.Message);
+            }
         }
 
         private string GetAddressId(ComboBox cb)
