@@ -88,16 +88,24 @@ namespace ObriZa
 			Close();
 		}
 
-		private void OKClick(object sender, RoutedEventArgs e)
+		private async void OKClick(object sender, RoutedEventArgs e)
 		{
 			if (isBusy) return;
 			isBusy = true;
 
 			if (MessageBox.Show("Bent u zeker? Alle bestaande GRB-data zal worden overschreven", Global.Config.CompanyName, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
 			{
-				// Not awaited: the handler returns at once, and FetchAll itself sets DialogResult
+				// Awaited so a failed fetch can be reported; FetchAll itself sets DialogResult
 				// and closes the window.
-				FetchAll();
+				try
+				{
+					await FetchAll();
+				}
+				catch (Exception ex)
+				{
+					isBusy = false;
+					MessageBox.Show(ex.Message, Global.Config.CompanyName);
+				}
 			}
 			else
 			{
