@@ -428,8 +428,8 @@ namespace ObriZa
                                                             var polyLines = new List<LineObject>();
                                                             for (int i = 0; i < verts.Count; i++)
                                                             {
-                                                                var v1 = makeDot(ConvertLocalToDisplayCoords(ApplyBlockTransform(verts[i], insPos, scale, rotDeg, blockBase)));
-                                                                var v2 = makeDot(ConvertLocalToDisplayCoords(ApplyBlockTransform(verts[(i + 1) % verts.Count], insPos, scale, rotDeg, blockBase)));
+                                                                var v1 = makeDot(ConvertLambert72ToDisplayCoordsLocal(ApplyBlockTransform(verts[i], insPos, scale, rotDeg, blockBase)));
+                                                                var v2 = makeDot(ConvertLambert72ToDisplayCoordsLocal(ApplyBlockTransform(verts[(i + 1) % verts.Count], insPos, scale, rotDeg, blockBase)));
                                                                 polyLines.Add(new LineObject(v1, v2));
                                                             }
                                                             var polygon = new PolygonObject(polyLines, PolygonType.none);
