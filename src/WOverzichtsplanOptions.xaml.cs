@@ -241,7 +241,17 @@ namespace ObriZa
             Progress<int> progress = new Progress<int>(report => { this.SetProgress(report); });
             // LoadPlan runs on the thread pool so the window stays responsive during the plan and
             // base-map fetches.
-            await Task.Run(() => LoadPlan(progress, this.withGRB));
+            try
+            {
+                await Task.Run(() => LoadPlan(progress, this.withGRB));
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Fout bij laden van plan: " + ex.Message);
+                // reset ui
+                this.SetActive(false);
+                return;
+            }
 
             this.SetActive(false);
             this.SetAvailable(true);
