@@ -186,6 +186,7 @@ public partial class WRevisies : Window
 
     private async Task Uitvoeren(Func<Task> actie)
     {
+        SetBusy(true);
         try
         {
             await actie();
@@ -197,6 +198,10 @@ public partial class WRevisies : Window
             Log.Error(ex, "[WRevisies] Action failed for address {AddressId}", address.Id);
             MessageBox.Show(this, ex.Message, Global.Config.CompanyName, MessageBoxButton.OK, MessageBoxImage.Warning);
             await Laden();
+        }
+        finally
+        {
+            SetBusy(false);
         }
     }
 
