@@ -155,10 +155,9 @@ namespace ObriZa
 								SharedStringItem ssi = GetSharedStringItemById(wbPart, id);
 								if (ssi.Text != null)
 								{
-									// Only this branch doubles single quotes. Text taken from
-									// rich-text runs (InnerText) or from a non-shared-string cell
-									// keeps its quotes as they are.
-									s = ssi.Text.Text.Replace("'", "''");
+									// Text is taken as is, like text from rich-text runs
+									// (InnerText) or from a non-shared-string cell.
+									s = ssi.Text.Text;
 									break;
 								}
 								else if (ssi.InnerText != null)
@@ -220,10 +219,10 @@ namespace ObriZa
 			List<AddressImport> result = new List<AddressImport>();
 
 			var oXmlSettings = new OpenSettings { RelationshipErrorHandlerFactory = package => new UriRelationshipErrorHandler() };
-			// The file is opened writable with ReadWrite sharing so it can be read while Excel
-			// holds it. The relationship handler rewrites malformed hyperlinks so opening does not
-			// throw. The document is never disposed, so the handle stays open.
-			var openXML = SpreadsheetDocument.Open(new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite), true, oXmlSettings);
+			// The file is read into memory with ReadWrite sharing so it can be read while Excel
+			// holds it, and the in-memory copy is opened writable. The relationship handler
+			// rewrites malformed hyperlinks so opening does not throw. The document is never disposed.
+			var openXML = SpreadsheetDocument.Open(OpenWorkbookCopy(), true, oXmlSettings);
 
 			var workbookPart = openXML.WorkbookPart;
 			Sheet currentSheet = null;
@@ -301,6 +300,13 @@ namespace ObriZa
 
 			return result;
 		}
+		private Stream OpenWorkbookCopy()
+		{
+			var ms = new MemoryStream();
+			using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) { fs.CopyTo(ms); }
+			ms.Position = 0;
+			return ms;
+		}
 		private static string GetColumnName(string cellName)
 		{
 			Regex regex = new Regex("[A-Za-z]+");
@@ -310,7 +316,7 @@ namespace ObriZa
 		{
 			availableWorksheets = new List<string>();
 			var oXmlSettings = new OpenSettings { RelationshipErrorHandlerFactory = package => new UriRelationshipErrorHandler() };
-			var openXML = SpreadsheetDocument.Open(new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite), true, oXmlSettings);
+			var openXML = SpreadsheetDocument.Open(OpenWorkbookCopy(), true, oXmlSettings);
 			var workbookPart = openXML.WorkbookPart;
 			foreach (var sheet in workbookPart.Workbook.Sheets)
 			{
