@@ -222,6 +222,12 @@ public partial class WSign : Window
         {
             string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
             // Only the first dropped file is used; any other files are ignored.
+            string extension = Path.GetExtension(files[0]).ToLowerInvariant();
+            if (extension != ".jpg" && extension != ".png")
+            {
+                MessageBox.Show("Onbekende drag&drop");
+                return;
+            }
             LoadFromImageWithPath(files[0]);
             DialogResult = true;
         }
