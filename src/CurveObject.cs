@@ -255,7 +255,8 @@ namespace ObriZa
         }
 
         /// <summary>
-        /// scaleStr is parsed with the invariant culture, so "1.5" means 1.5 on any system locale.
+        /// scaleStr is parsed with the invariant culture, a comma read as a decimal point, so "1.5"
+        /// and "1,5" mean 1.5 on any system locale.
         /// An unparsable or null string gives 1.
         /// </summary>
         public float GetCustomScaling()
@@ -263,7 +264,7 @@ namespace ObriZa
             float scaling = 1.0f;
             // TryParse sets scaling to 0 on failure. The explicit return of 1 below makes sure
             // that 0 is never used as a divisor.
-            if (float.TryParse(scaleStr, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out scaling))
+            if (float.TryParse(scaleStr?.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out scaling))
             {
                 return scaling;
             }

@@ -301,14 +301,14 @@ namespace ObriZa
         }
 
         /// <summary>
-        /// Parses scaleStr with invariant culture, so a decimal point is needed, not a comma. Null,
-        /// empty or unparsable text gives 1.
+        /// Parses scaleStr with invariant culture, a comma read as a decimal point, so "1,5" and "1.5"
+        /// both give 1.5. Null, empty or unparsable text gives 1.
         /// </summary>
         public float GetCustomScaling()
         {
             float f = 1;
 
-            if (float.TryParse(scaleStr, NumberStyles.Any, CultureInfo.InvariantCulture, out f))
+            if (float.TryParse(scaleStr?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out f))
             {
                 return f;
             }
