@@ -84,6 +84,40 @@ public class DrawingTests
     }
 
     [Fact]
+    public void PolygonWhoseSidesAreListedOutOfTurn_ReadsBackWithItsWholeOutline()
+    {
+        PlanView pv = NewPlan("plan-quad");
+        var corners = new[] { new Vec2f(0, 0), new Vec2f(100, 0), new Vec2f(100, 100), new Vec2f(0, 100) }.Select(v => new DotObject { pos = v }).ToArray();
+        var sides = Enumerable.Range(0, 4).Select(i => new LineObject(corners[i], corners[(i + 1) % 4])).ToList();
+        foreach (object o in corners.Concat<object>(new[] { sides[0], sides[2], sides[1], sides[3] })) Bt(pv).AddObject(o);
+        Bt(pv).AddObject(new PolygonObject(sides, PolygonType.DWA));
+
+        var file = new PlanFile();
+        file.FromPlan(pv);
+        PolygonObject back = Assert.Single(Bt(new PlanFile().ReadPlanFromData(file.GetByteArray())).polygonobjs);
+
+        // all four sides chain into one closed ring
+        List<DotObject> outline = back.GetOrderedListOfDotObjects()[0];
+        Assert.Equal(5, outline.Count);
+        Assert.Same(outline[0], outline[4]);
+    }
+
+    [Fact]
+    public void LineScaleTypedWithADecimalComma_ReadsAsTheSameNumber()
+    {
+        var line = new LineObject(new DotObject(), new DotObject { pos = new Vec2f(100, 0) }) { scaleStr = "1,5" };
+        Assert.Equal(1.5f, line.GetCustomScaling());
+    }
+
+    [Fact]
+    public void FirstDrawingSaved_ClaimsThePlanOnlyWhenNoOtherDeskundigeHasIt()
+    {
+        Global.Config = new ObriZa.Config.AppConfig { CurrentUser = new User { Id = "me" } };
+        Assert.Equal("me", PlanProvider.DeskundigeAfterSave(null, false, true));
+        Assert.Equal("other", PlanProvider.DeskundigeAfterSave("other", false, true));
+    }
+
+    [Fact]
     public async Task CheckpointOfADrawnLine_IsRecoveredAsANewPlan()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("checkpoint").FullName);
