@@ -1,4 +1,4 @@
-// Stand-in for the public Flemish geo services the client calls (api.md §5, M1–M7), on the path parts of the real URLs:
+// Stand-in for the public Flemish geo services the client calls, on the path parts of the real URLs:
 // GRB WMTS (GetCapabilities of matrix set BPL72VL with layers grb_bsk/grb_bsk_grijs, GetTile), geolocation v4 (q=, xy=)
 // and v2 (capakey=), the capakey v2 parcel lookup and the GRB WFS GetFeature. Addresses and parcels come from
 // data/geo-addresses.json, GRB features from data/grb.geojson. Tiles are plain generated PNGs (a grid with level/row/col),

@@ -1,5 +1,5 @@
 // Stand-in for the ObriZa backend HTTP API (see README): the paths, bodies and answers ObriZa's ApiClient and
-// AuthProvider use (shared api.md §2, §3, §9). Keeps everything in memory; users and passwords come from data/seed.json.
+// AuthProvider use. Keeps everything in memory; users and passwords come from data/seed.json.
 // Start: dotnet run --project stubs/ObriZa.Backend -- --urls http://127.0.0.1:5080
 using System.Globalization;
 using System.Security.Cryptography;

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ObriZa.Tests;
 
-// J2/J3 login, J10 trash, J42 sync and B-jobs against the backend stand-in, set up as Global.Startup does it
+// Login, the trash, sync and the background work against the backend stand-in, set up as Global.Startup does it
 // (appsettings' ApiBasePath, the http client factory, the local database, ApiClient.Setup, the connection check).
 public class ApiSyncTests : IAsyncLifetime
 {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ObriZa.Tests;
 
-// J44 draw and edit, J45 save/load (PlanFile), checkpoints and their recovery (B5), the smart print
+// Drawing and editing, save/load (PlanFile), checkpoints and their recovery, the smart print
 // area. Walls, pipes and new texts cannot be drawn with their tools on Linux: SetAsWand/SetAsLeiding
 // and the TekstObject(string) constructor read WPF colours (PresentationCore); these tests draw with
 // the plain line tool and build pipes and texts directly instead.

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ObriZa.Tests;
 
-// J27: DXF export of a plan (DXFExporter.ExportTo). WImportDXF (J52) is not tested: its reading and
+// DXF export of a plan (DXFExporter.ExportTo). The DXF import (WImportDXF) is not tested: its reading and
 // import steps are private members of the window, which cannot be built on Linux.
 public class DxfTests
 {

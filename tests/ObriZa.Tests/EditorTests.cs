@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ObriZa.Tests;
 
-// J22 plan loading lock (PlanLoadingManager) and J44 undo/redo of the editor
+// The plan loading lock (PlanLoadingManager) and undo/redo of the editor
 // (CheckpointManager.LoadCheckpoint). UCPlan itself is a WPF control and does not run on Linux.
 public class EditorTests
 {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ObriZa.Tests;
 
-// J28 Excel import, J29 overview plan. WImportAdressen is a window: on Linux even its static members
+// Excel import and the overview plan. WImportAdressen is a window: on Linux even its static members
 // cannot be called (loading the type starts PresentationCore), and its row rules (ProcessXLSX) and
 // storing (ImportAsync) read its text boxes and check box. So only the step outside the window is
 // tested: opening the workbook with the window's OpenSettings and UriRelationshipErrorHandler.

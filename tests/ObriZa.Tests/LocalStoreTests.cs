@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ObriZa.Tests;
 
-// J1's local part and the local store under every job. Global.Startup itself goes on into WPF
+// The local part of the start and the local store under every job. Global.Startup itself goes on into WPF
 // (AppResourceManager, GlobalStyle), so PrepareAsStartup makes the same database calls it makes, in
 // its order.
 public class LocalStoreTests

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ObriZa.Tests;
 
-// J2/J3/J5: WLogin and App are windows and cannot be built on Linux, so these tests make the calls
+// Login and auto-login: WLogin and App are windows and cannot be built on Linux, so these tests make the calls
 // WLogin.BInloggen_Click makes on success (AuthInterface.TryLogin, then ConfigService lastUsername and
 // Encryption.Encrypt(password) as lastPassword) and the reads App.Application_Startup's auto-login makes.
 public class LoginTests

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ObriZa.Tests;
 
-// J33 (save PDF). PDFRenderer (J35) hands System.Drawing images on, which need GDI+ (Windows only): no test here. The preview window itself cannot be built on Linux; these
+// Saving a PDF. PDFRenderer (PDF pages as images) hands System.Drawing images on, which need GDI+ (Windows only): no test here. The preview window itself cannot be built on Linux; these
 // tests make its call: new PDFExporter(childPlan, template).ExportTo(file, BTOT, otScale).
 // The template has no afdrukbereik frame: drawing the plan inside it goes through PlanView.SetSize,
 // which makes a WPF WriteableBitmap (PresentationCore), and that cannot run on Linux.
