@@ -633,8 +633,7 @@ namespace ObriZa
             foreach(var d in dotobjs)
             {
                 var delta = worldPos - d.pos;
-                // Converts radians to degrees using an approximation of pi.
-                d.angle = delta.GetAngle()*180/3.141592f;
+                d.angle = GlobalMath.Rad2Deg(delta.GetAngle());
             }
         }
 

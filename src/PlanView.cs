@@ -3865,7 +3865,7 @@ namespace ObriZa
                         var pos2 = obj.endpoints[1 - pos].pos.FlippedY();
                         // The direction from the shared dot to the far end, in the range 0 to 2π,
                         // with y flipped to math orientation.
-                        var newAng = ((float)(Math.Atan2(pos2.y - center.y, pos2.x - center.x)) + (2 * 3.141592f)) % (2 * 3.141592f);
+                        var newAng = ((float)(Math.Atan2(pos2.y - center.y, pos2.x - center.x)) + (2 * MathF.PI)) % (2 * MathF.PI);
                         arr.Add((obj, pos, newAng));
                     }
                     arr = arr.OrderBy(item => item.ang).ToList();
@@ -3880,7 +3880,7 @@ namespace ObriZa
                         var el = arr[i];
 
                         float ang_prev = (el.ang - arr[prevInd].ang);
-						float ang_next = ((2 * 3.141592f) - arr[nextInd].ang + el.ang);
+						float ang_next = ((2 * MathF.PI) - arr[nextInd].ang + el.ang);
 
                         if (el.pos == 0)
                         {

@@ -198,7 +198,7 @@ namespace ObriZa.Exports
 
             double floats = 0.0;
             // Adding pi/2 turns the block so that its height runs along the segment.
-            float dirAngle = dir.FlippedY().GetAngle() + 1.570796f;
+            float dirAngle = dir.FlippedY().GetAngle() + MathF.PI / 2;
 
             Vec2f pos = start;
 
@@ -529,7 +529,7 @@ namespace ObriZa.Exports
                     if (BlockDefinitions.blocks.ContainsKey(block))
                     {
                         DrawBlockInstance(ref doc, block, ref cadLayer, obj.pos, col,
-                            new Vec2f(2.0f, 2.0f), -obj.angle * 0.0174533f);
+                            new Vec2f(2.0f, 2.0f), -obj.angle * MathF.PI / 180);
                     }
                 }
                 else if (obj.option.Contains("sPutOtherPompput"))
@@ -543,7 +543,7 @@ namespace ObriZa.Exports
                     // throws inside DrawBlockInstance.
                     block = block.Replace("RWA", "").Replace("DWA", "").Replace("Gemengd", "");
                     DrawBlockInstance(ref doc, block, ref cadLayer, obj.pos, col,
-                        new Vec2f(2.0f, 2.0f), -obj.angle * 0.0174533f);
+                        new Vec2f(2.0f, 2.0f), -obj.angle * MathF.PI / 180);
                 }
                 else if (obj.option.Contains("_imPut"))
                 {
@@ -554,7 +554,7 @@ namespace ObriZa.Exports
 
                         // This uses fixed ACI colour 92 whatever the water type.
                         DrawBlockInstance(ref doc, block, ref cadLayer, obj.pos, f0,
-                            new Vec2f(1.0f, 1.0f), -obj.angle * 0.0174533f);
+                            new Vec2f(1.0f, 1.0f), -obj.angle * MathF.PI / 180);
                     }
                 }
                 else if (obj.option.Contains("_sPut"))

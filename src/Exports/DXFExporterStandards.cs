@@ -245,8 +245,8 @@ namespace ObriZa.Exports
                     arc.Radius = r;
                     // Arc angles are stored in degrees and converted to radians here. For example,
                     // 90 becomes about 1.5708.
-                    arc.StartAngle = sa * 3.14159265359 / 180;
-                    arc.EndAngle = ea * 3.14159265359 / 180;
+                    arc.StartAngle = sa * Math.PI / 180;
+                    arc.EndAngle = ea * Math.PI / 180;
                     arc.Color = ACadSharp.Color.ByBlock;
                     arc.LineWeight = ACadSharp.LineweightType.W0;
                     blockRecord.Entities.Add(arc);
