@@ -46,23 +46,23 @@ internal static class SyncErrorStore
 
     private static readonly object _lock = new object();
 
-    // Set by LoadAll while holding _lock; true when the last read of the store failed. An
-    // unreadable stored value does not count: the store then starts empty.
-    private static bool _lastLoadFailed;
-
     /// <summary>
     /// Entity type and id form one key, so equal ids of different types never collide. For example,
     /// "Project" and "42" give "Project:42".
     /// </summary>
     private static string Key(string entityType, string entityId) => $"{entityType}:{entityId}";
 
-    public static Dictionary<string, SyncErrorEntry> LoadAll()
+    public static Dictionary<string, SyncErrorEntry> LoadAll() => LoadAll(out _);
+
+    // readFailed is true when the store could not be read. An unreadable stored value does not
+    // count: the store then starts empty.
+    private static Dictionary<string, SyncErrorEntry> LoadAll(out bool readFailed)
     {
         // The lock is re-entrant, so RecordFailure and Clear can call this while already holding
         // it.
         lock (_lock)
         {
-            _lastLoadFailed = false;
+            readFailed = false;
             try
             {
                 var config = ConfigService.GetByKey(ConfigKey);
@@ -78,7 +78,7 @@ internal static class SyncErrorStore
             catch (Exception ex)
             {
                 Log.Warning(ex, "[SyncErrorStore] Could not read sync errors; starting empty");
-                _lastLoadFailed = ex is not JsonException;
+                readFailed = ex is not JsonException;
                 return new Dictionary<string, SyncErrorEntry>();
             }
         }
@@ -107,8 +107,8 @@ internal static class SyncErrorStore
 
         lock (_lock)
         {
-            var all = LoadAll();
-            if (_lastLoadFailed) return;
+            var all = LoadAll(out var readFailed);
+            if (readFailed) return;
             var key = Key(entityType, entityId);
 
             if (!all.TryGetValue(key, out var entry))
