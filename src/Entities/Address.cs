@@ -55,6 +55,12 @@ public class Address
 
     public Address(AddressLocal a)
     {
+        CopyFrom(a);
+    }
+
+    /// <summary>Copies every stored field of another address.</summary>
+    protected void CopyFrom(Address a)
+    {
         Id = a.Id;
         ProjectId = a.ProjectId;
         Street = a.Street;

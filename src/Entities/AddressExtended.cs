@@ -58,19 +58,7 @@ public class AddressExtended : Address, INotifyPropertyChanged
 
     public void InitFrom(Address a)
     {
-        Id = a.Id;
-        ProjectId = a.ProjectId;
-        Street = a.Street;
-        Number = a.Number;
-        PostCode = a.PostCode;
-        Municipality = a.Municipality;
-        LotJson = a.LotJson;
-        L72X = a.L72X;
-        L72Y = a.L72Y;
-        CreatedAt = a.CreatedAt;
-        UpdatedAt = a.UpdatedAt;
-        ActivePlanId = a.ActivePlanId;
-        ActivePlanSetAt = a.ActivePlanSetAt;
+        CopyFrom(a);
         Author = "";
     }
 
