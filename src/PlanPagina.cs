@@ -121,14 +121,12 @@ namespace ObriZa
         {
             get
             {
-                // yp 3605 does not follow the 300 dpi rule (297 mm would give about 3508), while
-                // xp 4961 does. Keep the two A3 presets consistent if this value changes.
                 PlanPagina p = new PlanPagina()
                 {
                     formaat = "A3",
                     orientation = PageOrientation.hor,
                     xp = 4961,
-                    yp = 3605,
+                    yp = 3508,
                     xmm = 420,
                     ymm = 297
                 };
@@ -146,7 +144,7 @@ namespace ObriZa
                 {
                     formaat = "A3",
                     orientation = PageOrientation.vert,
-                    xp = 3605,
+                    xp = 3508,
                     yp = 4961,
                     xmm = 297,
                     ymm = 420
