@@ -210,11 +210,6 @@ namespace ObriZa.LocalStorage
             var deletedIds = toDelete.Select(p => p.Id).ToList();
             db.RemoveRange(toDelete);
 
-            // This runs before SaveChanges. If the save below fails, the plans have already been
-            // cleared while these addresses still exist.
-            if (deletedIds.Count > 0)
-                PlanService.ClearModifiedForOrphanedAddresses(deletedIds);
-
             int unchanged = 0, updated = 0, added = 0;
 
             foreach (var address in addresses)
@@ -300,6 +295,9 @@ namespace ObriZa.LocalStorage
             {
                 using (PerfMetrics.Measure("local.address.setall.save"))
                     db.SaveChanges();
+                // Plans of the removed addresses lose their pending mark only once the removal is saved.
+                if (deletedIds.Count > 0)
+                    PlanService.ClearModifiedForOrphanedAddresses(deletedIds);
             }
             catch (Exception ex)
             {
