@@ -33,17 +33,17 @@ namespace ObriZa.LocalStorage
                     existingPlan.Name = plan.Name;
                     existingPlan.AddressId = plan.AddressId;
                     existingPlan.UserId = plan.UserId;
-                    existingPlan.Data = plan.Data;
+                    // A metadata-only save (Data null) keeps the stored content and its Md5.
+                    existingPlan.Data = plan.Data ?? existingPlan.Data;
                     existingPlan.ExistingStateSignature = plan.ExistingStateSignature;
                     existingPlan.DesignedStateSignature = plan.DesignedStateSignature;
                     // ??= keeps the stored revision once one is set; the incoming value is used
                     // only when the local row has none yet.
                     existingPlan.RevisionNumber ??= plan.RevisionNumber;
                     existingPlan.UpdatedAt = DateTime.UtcNow;
-                    existingPlan.Md5 = plan.Md5;
-                    // Only an offline save with content marks the plan for upload. A metadata-only
-                    // offline save (Data null) is stored but never queued.
-                    if (isOffline && plan.Data != null)
+                    existingPlan.Md5 = plan.Md5 ?? existingPlan.Md5;
+                    // Every offline save of a stored plan marks it for upload, a metadata-only one too.
+                    if (isOffline)
                     {
                         existingPlan.ModifiedAt = DateTime.UtcNow;
                     }

@@ -98,6 +98,14 @@ public class LocalStoreTests
         var hash = Assert.Single(PlanService.GetAllHashes(), h => h.Id == plan.Id);
         Assert.Equal(stored.Md5, hash.Hash);
         Assert.Contains(PlanService.GetAllModifiedPlans(), p => p.Id == plan.Id);
+
+        // Uploaded, then renamed offline without its content: the drawing stays and the rename is queued.
+        PlanService.ClearModifiedByIds([plan.Id], DateTime.UtcNow);
+        PlanService.UpdatePlan(new Plan(address) { Id = plan.Id, Name = "Hernoemd" }, isOffline: true);
+        var renamed = Assert.Single(PlanService.GetAllModifiedPlans(), p => p.Id == plan.Id);
+        Assert.Equal("Hernoemd", renamed.Name);
+        Assert.Equal(plan.Data, renamed.Data);
+        Assert.Equal(stored.Md5, renamed.Md5);
     }
 
     [Fact]
